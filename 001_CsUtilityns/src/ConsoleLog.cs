@@ -103,7 +103,7 @@ namespace CsUtility_ns
         /// The file name is base_yyyy-MM-dd.log, opened for append with FileShare.Read so the file
         /// can be read while logging. A second call is ignored while a file is open.
         /// </summary>
-        public static void SetLogFile(string logFileDirAndFileName, UInt32 logDayCount)
+        public static void SetLogFile(string logFileDirAndFileName, UInt32 logDayCount = 10)
         {
             if (sm_fileWriter == null)
             {

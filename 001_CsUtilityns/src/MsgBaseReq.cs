@@ -1,0 +1,6 @@
+namespace CsUtility_ns
+{
+	public class MsgBaseReq : MsgBase
+	{
+	}
+}

@@ -1,0 +1,1 @@
+[pscustomobject]@{ Caption = $env:FAKE_OS_CAPTION }
