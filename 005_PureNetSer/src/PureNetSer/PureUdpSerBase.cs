@@ -198,7 +198,7 @@ namespace PureNetSer
                 return null;
             }
 
-            if (msg_bs.Length > JdServer.cm_maxBufferLen)
+            if (msg_bs.Length > PureUdpSer.cm_maxBufferLen)
             {
                 ConsoleLog.LogWarning("msg_bs.Length > JdServer.cm_maxBufferLen");
                 return null;
@@ -282,7 +282,7 @@ namespace PureNetSer
                 return false;
             }
 
-            if (recvBuf.Length > JdServer.cm_maxBufferLen)
+            if (recvBuf.Length > PureUdpSer.cm_maxBufferLen)
             {
                 ConsoleLog.LogError("recvBuf.Length > JdServer.cm_maxBufferLen");
                 return false;
@@ -334,7 +334,7 @@ namespace PureNetSer
                 return;
             }
 
-            if (recvBuf.Length > JdServer.cm_maxBufferLen)
+            if (recvBuf.Length > PureUdpSer.cm_maxBufferLen)
             {
                 ConsoleLog.LogError("recvBuf.Length > JdServer.cm_maxBufferLen");
                 return;
