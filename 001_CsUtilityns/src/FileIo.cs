@@ -13,7 +13,7 @@ namespace CsUtility_ns
 		/// Each line is appended to the existing fileConent with its line break dropped, so lines
 		/// "a" and "b" give "ab". The callback sees each line before it is appended.
 		/// </summary>
-		public static bool LoadFileToStr( string fn, ref string fileConent, DlgReadPerLine dlgReadPerLine )
+		public static bool LoadFileToStr( string fn, ref string fileConent, DlgReadPerLine dlgReadPerLine = null )
 		{
 			try
 			{

@@ -47,7 +47,7 @@ namespace Dordelix.FixedSer_ns {
 
         public override void startSer() {
             base.startSer();
-            ConsoleLog.Log("[fixed ws ser] start ... with -- url : " + this.getUrl() + ", cerfn : " + this.getCerFn() + ", cerpassword : " + (String.IsNullOrEmpty(this.getCerPassword()) ? "" : "******"), null, 1);
+            ConsoleLog.Log("[fixed ws ser] start ... with -- url : " + this.getUrl() + ", cerfn : " + this.getCerFn() + ", cerpassword : " + (String.IsNullOrEmpty(this.getCerPassword()) ? "" : "******"));
         }
 
         public override void stopSer() {

@@ -1,6 +1,6 @@
 using System;
 using CsUtility_ns;
-using CsUtility_ns.TaskSet;
+using static CsUtility_ns.TaskSet;
 using FenteTec;
 using System.Text;
 

@@ -51,7 +51,7 @@ namespace Dordelix.Net {
         static int sm_fixedSerListenPortSave = 0;
 
         private static void CallbackThreadMethod() {
-            sm_cli.startConnect("ws://127.0.0.1:" + sm_fixedSerListenPortSave, "PLACEHOLDER_SUBPROTOCOL");
+            sm_cli.startConnect("ws://127.0.0.1:" + sm_fixedSerListenPortSave, "CHANGE_ME_SECRET");
 
             // Each pass feeds the measured interval to updateCli, then sleeps about 10 ms.
             while (sm_isContinueThread) {
