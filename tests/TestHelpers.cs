@@ -27,8 +27,12 @@ namespace Dordelix.Tests
                 {
                     HttpListenerContext ctx;
                     try { ctx = m_listener.GetContext(); } catch { return; }
-                    using (var sr = new StreamReader(ctx.Request.InputStream)) m_lastBody = sr.ReadToEnd();
-                    try { handler(ctx); } catch { ctx.Response.StatusCode = 500; }
+                    try
+                    {
+                        using (var sr = new StreamReader(ctx.Request.InputStream)) m_lastBody = sr.ReadToEnd();
+                        handler(ctx);
+                    }
+                    catch { }
                     try { ctx.Response.Close(); } catch { }
                 }
             }) { IsBackground = true }.Start();

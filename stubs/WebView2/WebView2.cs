@@ -134,6 +134,10 @@ namespace Microsoft.Web.WebView2.WinForms
             BeginInvoke(new Action(() =>
             {
                 ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs { IsErrorPage = !ok });
+                if (IsDisposed)
+                {
+                    return;
+                }
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, WebErrorStatus = status });
             }));
         }

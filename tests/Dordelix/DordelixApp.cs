@@ -36,7 +36,7 @@ namespace Dordelix.Tests.DordelixProgram
 
         public Process Start()
         {
-            var psi = new ProcessStartInfo("mono", "Dordelix.exe") { WorkingDirectory = m_appDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(m_appDir, "Dordelix.exe") + "\"") { WorkingDirectory = m_appDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["XDG_DATA_HOME"] = m_home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             var p = Process.Start(psi);

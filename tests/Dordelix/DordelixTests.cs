@@ -20,13 +20,18 @@ namespace Dordelix.Tests.DordelixProgram
         public readonly List<string> m_got = new List<string>();
         public bool m_closed;
 
-        public WebUi(int port)
+        private readonly Timer m_heartbeat;
+
+        /// <summary>With isHeartbeat, it sends a heartbeat (flag 9527) every 5 s as the web interface does.</summary>
+        public WebUi(int port, bool isHeartbeat = false)
         {
             m_ws = new WebSocket("ws://127.0.0.1:" + port, "CHANGE_ME_SECRET");
             m_ws.Log.Output = (d, f) => { };
             m_ws.OnMessage += (s, e) => { lock (m_got) m_got.Add(e.IsText ? e.Data : Encoding.UTF8.GetString(ShBase64.InternalDecode(e.RawData))); };
             m_ws.OnClose += (s, e) => m_closed = true;
             m_ws.Connect();
+            if (isHeartbeat)
+                m_heartbeat = new Timer(o => { try { m_ws.Send("{\"m_typeid\":100,\"m_fixedFlag\":9527,\"m_clientTime\":1.0}"); } catch { } }, null, 0, 5000);
         }
 
         public string WaitFor(int typeid, int ms = 10000)
@@ -38,7 +43,7 @@ namespace Dordelix.Tests.DordelixProgram
 
         public static bool IsType(string msg, int typeid) => System.Text.RegularExpressions.Regex.IsMatch(msg, "\"m_typeid\":" + typeid + "[,}]");
 
-        public void Dispose() { ((IDisposable)m_ws).Dispose(); }
+        public void Dispose() { m_heartbeat?.Dispose(); ((IDisposable)m_ws).Dispose(); }
     }
 
     public class DordelixTests : IDisposable
