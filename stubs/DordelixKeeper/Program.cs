@@ -30,12 +30,21 @@ namespace DordelixKeeper_ns
                 res["m_fixedFlag"] = 9528;
                 res["m_clientTime"] = (double)req["m_clientTime"];
                 Send(ShBase64.InternalEncode(Encoding.UTF8.GetBytes(res.ToJson())));
+                Console.WriteLine("keeper answered heartbeat 9528");
             }
         }
 
         static void Main(string[] args)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+            // Dordelix starts it by a path with backslashes, which Mono takes as part of the file
+            // name: its folder is read from the mended path, and the libraries are loaded from there.
+            string dir = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.Replace('\\', '/'));
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => System.Reflection.Assembly.LoadFrom(Path.Combine(dir, new System.Reflection.AssemblyName(e.Name).Name + ".dll"));
+            Run(dir, args);
+        }
+
+        static void Run(string dir, string[] args)
+        {
             string info = File.ReadAllText(Path.Combine(Path.GetDirectoryName(dir), "localnet_info"));
             int port = (int)JsonMapper.ToObject(info)["m_webUiSerListenPort"];
             var server = new WebSocketServer("ws://127.0.0.1:" + port);

@@ -85,7 +85,7 @@ namespace DordelixServer_ns
             {
                 HttpListenerContext ctx = listener.GetContext();
                 string path = Path.Combine(folder, ctx.Request.Url.AbsolutePath.TrimStart('/'));
-                Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath);
+                Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery);
                 try
                 {
                     if (File.Exists(path))

@@ -1,7 +1,9 @@
 // Stand-in for the WebView2 browser control, a renderer that cannot run here: only the members
 // Dordelix and SetupCtrl use. Nothing is drawn. Setting Source navigates: an HTTP GET of the
 // address on a pool thread, then ContentLoading (IsErrorPage when it failed) and
-// NavigationCompleted (IsSuccess, WebErrorStatus) raised on the control's thread.
+// NavigationCompleted (IsSuccess, WebErrorStatus) raised on the control's thread. A page that
+// loaded is kept as browsing data in the environment's user data folder (EBWebView/Cache), which
+// Profile.ClearBrowsingDataAsync deletes.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -42,8 +44,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Profile
     {
+        public string m_browsingDataDir = "";
+
         public Task ClearBrowsingDataAsync()
         {
+            if (System.IO.Directory.Exists(m_browsingDataDir))
+            {
+                System.IO.Directory.Delete(m_browsingDataDir, true);
+            }
             return Task.FromResult(0);
         }
     }
@@ -93,6 +101,8 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 == null)
             {
                 CoreWebView2 = new CoreWebView2();
+                string userDataFolder = environment?.UserDataFolder ?? System.IO.Path.GetTempPath();
+                CoreWebView2.Profile.m_browsingDataDir = System.IO.Path.Combine(userDataFolder.Replace('\\', '/'), "EBWebView");
             }
             return Task.FromResult(0);
         }
@@ -116,8 +126,18 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
                 using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
+                using (System.IO.Stream body = res.GetResponseStream())
                 {
                     ok = res.StatusCode == HttpStatusCode.OK;
+                    if (ok && CoreWebView2 != null)
+                    {
+                        string cacheDir = System.IO.Path.Combine(CoreWebView2.Profile.m_browsingDataDir, "Cache");
+                        System.IO.Directory.CreateDirectory(cacheDir);
+                        using (var file = System.IO.File.Create(System.IO.Path.Combine(cacheDir, "page_" + uri.AbsolutePath.Trim('/').Replace('/', '_'))))
+                        {
+                            body.CopyTo(file);
+                        }
+                    }
                 }
             }
             catch (WebException e)

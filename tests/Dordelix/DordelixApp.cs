@@ -49,25 +49,44 @@ namespace Dordelix.Tests.DordelixProgram
             return p;
         }
 
-        /// <summary>Starts the download server stand-in on a free port, serving what it makes in folder.</summary>
-        public static Process StartServer(int port, string folder, string webuiVersion, params string[] more)
+        /// <summary>A stand-in program run under mono, with the lines it prints.</summary>
+        public sealed class ServerRun
         {
-            string args = "\"" + Path.Combine(BuiltDir("stubs/DordelixServer"), "DordelixServer.exe") + "\" 127.0.0.1:" + port + " \"" + folder + "\" " + webuiVersion + " " + string.Join(" ", more);
-            var p = Process.Start(new ProcessStartInfo("mono", args) { UseShellExecute = false, RedirectStandardOutput = true });
-            p.BeginOutputReadLine();
-            Wait.Until(() => File.Exists(Path.Combine(folder, "version")));
-            Thread.Sleep(300);
-            return p;
+            public readonly Process m_proc;
+            public readonly List<string> m_requests = new List<string>();
+
+            public ServerRun(string exe, string args)
+            {
+                m_proc = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+                m_proc.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_requests) m_requests.Add(e.Data); };
+                m_proc.BeginOutputReadLine();
+            }
+
+            public bool Got(string request) { lock (m_requests) return m_requests.Any(r => r.StartsWith(request)); }
+            public int Count(string request) { lock (m_requests) return m_requests.Count(r => r.StartsWith(request)); }
+            public void Kill() { try { m_proc.Kill(); m_proc.WaitForExit(); } catch { } }
+        }
+
+        /// <summary>The download server stand-in on a port, serving what it makes in folder; it prints each request.</summary>
+        public static ServerRun StartServer(int port, string folder, string webuiVersion)
+        {
+            File.Delete(Path.Combine(folder, "version"));
+            var run = new ServerRun(Path.Combine(BuiltDir("stubs/DordelixServer"), "DordelixServer.exe"), "127.0.0.1:" + port + " \"" + folder + "\" " + webuiVersion);
+            Wait.Until(() => run.Got("serving"));
+            return run;
         }
 
         /// <summary>Starts it and waits until its main page has loaded.</summary>
         public LocalNetInfo_st StartLoaded()
         {
+            int loaded = LoadedCount();
             Start();
             LocalNetInfo_st info = WaitLocalNetInfo();
-            Wait.Until(() => Log().Contains("load main web page successed"), 20000);
+            Wait.Until(() => LoadedCount() > loaded, 20000);
             return info;
         }
+
+        private int LoadedCount() => Log().Split('\n').Count(l => l.Contains("load main web page successed"));
 
         public LocalNetInfo_st WaitLocalNetInfo()
         {
@@ -120,13 +139,18 @@ namespace Dordelix.Tests.DordelixProgram
             Run("xdotool", "mousemove --sync " + x + " " + y + " click " + button);
         }
 
-        /// <summary>Clicks the button with this text in a message box.</summary>
+        /// <summary>Clicks the button with this text in a message box, again while the box stays.</summary>
         public static bool ClickButton(string text)
         {
             int[] w = null;
             if (!Wait.Until(() => (w = FindWindow(text)) != null, 30000)) return false;
-            Thread.Sleep(300);
-            Click(w[1], w[2]);
+            Func<bool> stays = () => FindWindow(text)?[0] == w[0];
+            for (int i = 0; i < 3 && stays(); i++)
+            {
+                Thread.Sleep(500);
+                Click(w[1], w[2]);
+                Wait.Until(() => !stays(), 2000);
+            }
             return true;
         }
 

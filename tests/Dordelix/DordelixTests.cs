@@ -49,7 +49,7 @@ namespace Dordelix.Tests.DordelixProgram
     public class DordelixTests : IDisposable
     {
         private readonly int m_port = LocalHttp.FreePort();
-        private readonly Process m_server;
+        private readonly DordelixApp.ServerRun m_server;
         private readonly DordelixApp m_app;
 
         public DordelixTests()

@@ -21,7 +21,7 @@ namespace Dordelix.Tests.DordelixProgram
         public void TrayIconSettingsExitAndTheCloseBox()
         {
             int port = LocalHttp.FreePort();
-            Process server = DordelixApp.StartServer(port, Wait.TempDir(), "1.0.0");
+            var server = DordelixApp.StartServer(port, Wait.TempDir(), "1.0.0");
             Process tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --heighttype pixel --height 30") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
             using (var app = new DordelixApp("127.0.0.1:" + port))
             {
