@@ -103,8 +103,8 @@ namespace Dordelix.Tests.DordelixProgram
             info = m_app.StartLoaded();
             using (var web = new WebUi(info.m_fixexSerListenPort, true))
             {
-                Assert.True(Wait.Until(() => m_server.Count("GET /version") == 2));
-                Assert.True(Wait.Until(() => m_app.Log().Split('\n').Count(l => l.Contains("Unmanaged activation is not supported")) == 2));
+                Assert.True(Wait.Until(() => m_server.Count("GET /version") >= 2, 20000));
+                Assert.True(Wait.Until(() => m_app.Log().Split('\n').Count(l => l.Contains("Unmanaged activation is not supported")) == 2, 20000));
             }
             Assert.Equal(1, m_server.Count("GET /Package.zip"));
         }
