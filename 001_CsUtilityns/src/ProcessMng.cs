@@ -14,8 +14,13 @@ namespace CsUtility_ns
 			bool bRet = false;
 			try
 			{
-				int selfId = Process.GetCurrentProcess().Id;
+				int selfId = 0;
+				using( Process self = Process.GetCurrentProcess() )
+				{
+					selfId = self.Id;
+				}
 				foreach( Process process in Process.GetProcessesByName( Path.GetFileNameWithoutExtension( processName ) ) )
+				using( process )
 				{
 					if( butSelf && process.Id == selfId ) continue;
 					if( !process.HasExited )
@@ -47,19 +52,21 @@ namespace CsUtility_ns
 		{
 			try
 			{
-				Process p = new Process();
-				p.StartInfo.FileName = exePath;
-				p.StartInfo.Arguments = args;
-				p.StartInfo.UseShellExecute = false;
-				p.StartInfo.CreateNoWindow = isHideWindow;
-				if( isWorkDirIsExeDir )
+				using( Process p = new Process() )
 				{
-					p.StartInfo.WorkingDirectory = Path.GetDirectoryName( exePath );
-				}
-				if( !p.Start() )
-				{
-					ConsoleLog.LogWarning( "StartProcess() -- fail, path : " + exePath );
-					return false;
+					p.StartInfo.FileName = exePath;
+					p.StartInfo.Arguments = args;
+					p.StartInfo.UseShellExecute = false;
+					p.StartInfo.CreateNoWindow = isHideWindow;
+					if( isWorkDirIsExeDir )
+					{
+						p.StartInfo.WorkingDirectory = Path.GetDirectoryName( exePath );
+					}
+					if( !p.Start() )
+					{
+						ConsoleLog.LogWarning( "StartProcess() -- fail, path : " + exePath );
+						return false;
+					}
 				}
 			}
 			catch( Exception ex )
@@ -72,7 +79,12 @@ namespace CsUtility_ns
 
 		public static bool ProcessIsExist( string processName )
 		{
-			return Process.GetProcessesByName( Path.GetFileNameWithoutExtension( processName ) ).Length > 0;
+			Process[] processes = Process.GetProcessesByName( Path.GetFileNameWithoutExtension( processName ) );
+			foreach( Process process in processes )
+			{
+				process.Dispose();
+			}
+			return processes.Length > 0;
 		}
 	}
 }

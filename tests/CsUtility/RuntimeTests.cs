@@ -125,12 +125,21 @@ namespace Dordelix.Tests.CsUtility
             File.Copy("/bin/sleep", exe);
             System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
             Assert.False(ProcessMng.ProcessIsExist("dxtestsleep"));
-            Assert.True(ProcessMng.StartProcess(exe, true, true, "30"));
+            Assert.True(ProcessMng.StartProcess(exe, true, true, "1"));
             Assert.True(Wait.Until(() => ProcessMng.ProcessIsExist("dxtestsleep.exe")));
+            Assert.True(Wait.Until(() => !ProcessMng.ProcessIsExist("dxtestsleep")));
+            Assert.False(ProcessMng.StartProcess(Path.Combine(dir, "missing.exe"), true, true, ""));
+
+            // shut down a copy that is not this process's child (Mono here mishandles killing its own children)
+            System.Diagnostics.Process.Start("sh", "-c \"setsid " + exe + " 30 > /dev/null 2>&1 &\"").WaitForExit();
+            Assert.True(Wait.Until(() => ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.True(ProcessMng.ShutdownExistProcess("dxtestsleep.exe", false));
             Assert.True(Wait.Until(() => !ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.False(ProcessMng.ShutdownExistProcess("dxtestsleep", false));
-            Assert.False(ProcessMng.StartProcess(Path.Combine(dir, "missing.exe"), true, true, ""));
+            // GetProcessesByName leaves a Process for every other process to the finalizer; Mono here
+            // breaks sockets opened later when those run late, so they run now
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         private class Done : ZipUtility.UnzipCallback

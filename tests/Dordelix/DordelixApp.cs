@@ -64,7 +64,8 @@ namespace Dordelix.Tests.DordelixProgram
 
             public bool Got(string request) { lock (m_requests) return m_requests.Any(r => r.StartsWith(request)); }
             public int Count(string request) { lock (m_requests) return m_requests.Count(r => r.StartsWith(request)); }
-            public void Kill() { try { m_proc.Kill(); m_proc.WaitForExit(); } catch { } }
+            /// <summary>Killed from outside: Mono here mishandles Process.Kill of its own children.</summary>
+            public void Kill() { Run("kill", "-9 " + m_proc.Id); m_proc.WaitForExit(5000); }
         }
 
         /// <summary>The download server stand-in on a port, serving what it makes in folder; it prints each request.</summary>

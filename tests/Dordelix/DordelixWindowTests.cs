@@ -65,7 +65,7 @@ namespace Dordelix.Tests.DordelixProgram
                     Assert.True(Wait.Until(() => app.Log().Contains("[fixed ws ser] ... stop"), 20000));
                 }
             }
-            tray.Kill();
+            DordelixApp.Run("kill", "-9 " + tray.Id);
             server.Kill();
         }
 
