@@ -140,8 +140,9 @@ namespace Dordelix.Tests.DordelixProgram
             Run("xdotool", "mousemove --sync " + x + " " + y + " click " + button);
         }
 
-        /// <summary>Clicks the button with this text in a message box, again while the box stays.</summary>
-        public static bool ClickButton(string text)
+        /// <summary>Clicks the button with this text in a message box, raised above the other windows first
+        /// (there is no window manager), again while the box stays.</summary>
+        public static bool ClickButton(string text, string title = "Dordelix--提示:")
         {
             int[] w = null;
             if (!Wait.Until(() => (w = FindWindow(text)) != null, 30000)) return false;
@@ -149,7 +150,12 @@ namespace Dordelix.Tests.DordelixProgram
             for (int i = 0; i < 3 && stays(); i++)
             {
                 Thread.Sleep(500);
+                int[] box = FindWindow(title);
+                if (box != null) Run("xdotool", "windowraise " + box[0]);
                 Click(w[1], w[2]);
+                if (Wait.Until(() => !stays(), 2000)) break;
+                // a click that did not land: the box's key for the same button, with the pointer over it
+                Run("xdotool", "key " + (text == "Cancel" ? "Escape" : "Return"));
                 Wait.Until(() => !stays(), 2000);
             }
             return true;

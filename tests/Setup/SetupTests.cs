@@ -25,15 +25,13 @@ namespace Dordelix.Tests.Setup
             return Process.Start(psi);
         }
 
+        /// <summary>A Mono registry folder holding the VC runtime key (Mono keeps each key as a values.xml).</summary>
         private static string SetVcKey()
         {
             string dir = Wait.TempDir();
-            var psi = new ProcessStartInfo("mono", "\"" + typeof(SetupTests).Assembly.Location + "\"") { UseShellExecute = false };
-            using (var k = Registry.LocalMachine.CreateSubKey(cm_vcKey)) k.SetValue("Version", "v14.0");
-            // the test host's registry folder is copied for the launcher
-            string from = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine");
-            DordelixApp.Run("cp", "-r \"" + from + "\" \"" + dir + "/\"");
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\VisualStudio\\14.0");
+            string key = Path.Combine(dir, "LocalMachine", "software", "microsoft", "visualstudio", "14.0", "vc", "runtimes", "x64");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values>\n<value name=\"Version\"\ntype=\"string\">v14.0</value>\n</values>\n");
             return dir;
         }
 
@@ -41,7 +39,7 @@ namespace Dordelix.Tests.Setup
         public void LauncherAsksTheUserAndEndsOnCancel()
         {
             Process p = StartLauncher(SetVcKey());
-            Assert.True(DordelixApp.ClickButton("Cancel"));
+            Assert.True(DordelixApp.ClickButton("Cancel", "Mugen安裝--提示:"));
             Assert.True(p.WaitForExit(10000));
             Assert.Equal(0, p.ExitCode);
         }
@@ -50,7 +48,7 @@ namespace Dordelix.Tests.Setup
         public void LauncherOnOkStartsTheBundledSetupWhichUnderMonoIsLookedForBesideTheMonoBinary()
         {
             Process p = StartLauncher(SetVcKey());
-            Assert.True(DordelixApp.ClickButton("OK"));
+            Assert.True(DordelixApp.ClickButton("OK", "Mugen安裝--提示:"));
             Assert.True(p.WaitForExit(10000));
             Assert.Contains("StartProcess() -- fail", p.StandardOutput.ReadToEnd());
         }
