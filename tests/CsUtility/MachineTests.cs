@@ -16,7 +16,7 @@ namespace Dordelix.Tests.CsUtility
         public MachineTests()
         {
             string fakes = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fakes", "cmds");
-            System.Diagnostics.Process.Start("chmod", "+x " + fakes + "/netcfg " + fakes + "/ipconfig " + fakes + "/netsh").WaitForExit();
+            using (var p = System.Diagnostics.Process.Start("chmod", "+x " + fakes + "/netcfg " + fakes + "/ipconfig " + fakes + "/netsh")) p.WaitForExit();
             Environment.SetEnvironmentVariable("PATH", fakes + ":" + m_oldPath + ":" + Environment.GetEnvironmentVariable("HOME") + "/.dotnet/tools");
             Environment.SetEnvironmentVariable("FAKE_NETCFG_STATE", Path.Combine(m_dir, "state"));
             Directory.CreateDirectory(Path.Combine(m_dir, "store"));

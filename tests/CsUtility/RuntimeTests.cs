@@ -123,7 +123,7 @@ namespace Dordelix.Tests.CsUtility
             string dir = Wait.TempDir();
             string exe = Path.Combine(dir, "dxtestsleep");
             File.Copy("/bin/sleep", exe);
-            System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
+            using (var p = System.Diagnostics.Process.Start("chmod", "+x " + exe)) p.WaitForExit();
             Assert.False(ProcessMng.ProcessIsExist("dxtestsleep"));
             Assert.True(ProcessMng.StartProcess(exe, true, true, "1"));
             Assert.True(Wait.Until(() => ProcessMng.ProcessIsExist("dxtestsleep.exe")));
@@ -131,7 +131,7 @@ namespace Dordelix.Tests.CsUtility
             Assert.False(ProcessMng.StartProcess(Path.Combine(dir, "missing.exe"), true, true, ""));
 
             // shut down a copy that is not this process's child (Mono here mishandles killing its own children)
-            System.Diagnostics.Process.Start("sh", "-c \"setsid " + exe + " 30 > /dev/null 2>&1 &\"").WaitForExit();
+            using (var p = System.Diagnostics.Process.Start("sh", "-c \"setsid " + exe + " 30 > /dev/null 2>&1 &\"")) p.WaitForExit();
             Assert.True(Wait.Until(() => ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.True(ProcessMng.ShutdownExistProcess("dxtestsleep.exe", false));
             Assert.True(Wait.Until(() => !ProcessMng.ProcessIsExist("dxtestsleep")));

@@ -65,7 +65,7 @@ namespace Dordelix.Tests.DordelixProgram
             public bool Got(string request) { lock (m_requests) return m_requests.Any(r => r.StartsWith(request)); }
             public int Count(string request) { lock (m_requests) return m_requests.Count(r => r.StartsWith(request)); }
             /// <summary>Killed from outside: Mono here mishandles Process.Kill of its own children.</summary>
-            public void Kill() { Run("kill", "-9 " + m_proc.Id); m_proc.WaitForExit(5000); }
+            public void Kill() { Run("kill", "-9 " + m_proc.Id); m_proc.WaitForExit(5000); m_proc.Dispose(); }
         }
 
         /// <summary>The download server stand-in on a port, serving what it makes in folder; it prints each request.</summary>
@@ -113,10 +113,12 @@ namespace Dordelix.Tests.DordelixProgram
 
         public static string Run(string file, string args)
         {
-            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o;
+            using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string o = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return o;
+            }
         }
 
         public static string Windows() => Run("xwininfo", "-root -tree");
@@ -168,6 +170,10 @@ namespace Dordelix.Tests.DordelixProgram
         {
             Run("pkill", "-9 -f \"" + m_home + "\"");
             Wait.Until(() => !IsRunning(), 5000);
+            foreach (var p in m_procs) p.Dispose();
+            // Process objects left to the finalizer break sockets opened later under Mono (see RuntimeTests)
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
     }
 }
