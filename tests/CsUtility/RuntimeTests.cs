@@ -130,16 +130,12 @@ namespace Dordelix.Tests.CsUtility
             Assert.True(Wait.Until(() => !ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.False(ProcessMng.StartProcess(Path.Combine(dir, "missing.exe"), true, true, ""));
 
-            // shut down a copy that is not this process's child (Mono here mishandles killing its own children)
+            // a copy started apart from this process is shut down
             using (var p = System.Diagnostics.Process.Start("sh", "-c \"setsid " + exe + " 30 > /dev/null 2>&1 &\"")) p.WaitForExit();
             Assert.True(Wait.Until(() => ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.True(ProcessMng.ShutdownExistProcess("dxtestsleep.exe", false));
             Assert.True(Wait.Until(() => !ProcessMng.ProcessIsExist("dxtestsleep")));
             Assert.False(ProcessMng.ShutdownExistProcess("dxtestsleep", false));
-            // GetProcessesByName leaves a Process for every other process to the finalizer; Mono here
-            // breaks sockets opened later when those run late, so they run now
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         private class Done : ZipUtility.UnzipCallback

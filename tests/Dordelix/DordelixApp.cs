@@ -64,7 +64,6 @@ namespace Dordelix.Tests.DordelixProgram
 
             public bool Got(string request) { lock (m_requests) return m_requests.Any(r => r.StartsWith(request)); }
             public int Count(string request) { lock (m_requests) return m_requests.Count(r => r.StartsWith(request)); }
-            /// <summary>Killed from outside: Mono here mishandles Process.Kill of its own children.</summary>
             public void Kill() { Run("kill", "-9 " + m_proc.Id); m_proc.WaitForExit(5000); m_proc.Dispose(); }
         }
 
@@ -171,9 +170,6 @@ namespace Dordelix.Tests.DordelixProgram
             Run("pkill", "-9 -f \"" + m_home + "\"");
             Wait.Until(() => !IsRunning(), 5000);
             foreach (var p in m_procs) p.Dispose();
-            // Process objects left to the finalizer break sockets opened later under Mono (see RuntimeTests)
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
     }
 }

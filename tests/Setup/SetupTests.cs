@@ -103,9 +103,6 @@ namespace Dordelix.Tests.Setup
                 ctrl.Commit(new Hashtable());
                 try { ctrl.Uninstall(new Hashtable()); } catch (Exception e) { result += "uninstall:" + (e.InnerException ?? e).GetType().Name + ";"; }
                 CsUtility_ns.ConsoleLog.UpdateLogToLogFile();
-                // SetupCtrl looks processes up by name: their Process objects are finalized now (see RuntimeTests)
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
                 return result;
             }
         }

@@ -58,9 +58,12 @@ namespace PureNetSer
             {
                 return;
             }
-            m_serverSocket.Shutdown(SocketShutdown.Both);
-            m_serverSocket.Close();
+            // The field is cleared before the socket closes, so the pending receive's callback sees a
+            // stopped server instead of failing to receive again and killing the process.
+            Socket serverSocket = m_serverSocket;
             m_serverSocket = null;
+            serverSocket.Shutdown(SocketShutdown.Both);
+            serverSocket.Close();
             // The lock is needed because callbacks already in flight may still be reading or
             // changing the set.
             lock (m_clientEndPointHashSet)
