@@ -28,7 +28,6 @@ namespace Dordelix.Tests.DordelixProgram
         {
             m_app.Dispose();
             m_server.Kill();
-            DordelixApp.Run("pkill", "-9 -f \"" + m_app.m_tempDir + "\"");
         }
 
         private string Package(string name) => Path.Combine(m_app.m_tempDir, "Package", name);
