@@ -89,13 +89,14 @@ namespace Dordelix.Tests.DordelixProgram
                 Assert.NotNull(web.WaitFor(1001, 20000));
                 Assert.True(Wait.Until(() => File.Exists(Package("download_version")), 20000));
                 Assert.True(Wait.Until(() => { lock (web.m_got) return web.m_got.Count(m => WebUi.IsType(m, 1003)) >= 3; }, 20000));
+                // step 4 asks FwRuleMng for a firewall rule, whose COM activation Mono does not implement;
+                // the steps run only while a web interface is connected
+                Assert.True(Wait.Until(() => m_app.Log().Contains("Unmanaged activation is not supported"), 20000));
             }
             foreach (var f in ServedVersion().m_firmwareFileCheckInfoList)
                 Assert.Equal(f.m_fileMd5Value, ShBase64.GetMD5HashCodeFromFile(Package(f.m_fileName)));
             Assert.False(File.Exists(Package("Package.zip")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_served, "version")), File.ReadAllBytes(Package("download_version")));
-            // step 4 asks FwRuleMng for a firewall rule, whose COM activation Mono does not implement
-            Assert.True(Wait.Until(() => m_app.Log().Contains("Unmanaged activation is not supported"), 20000));
 
             // a second start with the same version does not download again
             RestartApp();
