@@ -23,7 +23,7 @@ namespace CsUtility_ns
 					ps.AddScript( script );
 					output = ps.Invoke();
 					isSuccess = !ps.HadErrors;
-					errstr = ps.ErrorText;
+					errstr = string.Join( "\n", ps.Streams.Error );
 				}
 			}
 			catch( Exception e )

@@ -6,8 +6,8 @@
 //   version        InternalEncode of the JSON of VersionDownloadInfo_st (firmware file names, paths
 //                  relative to Dordelix's temp folder, MD5 as GetMD5HashCodeFromFile writes it)
 //   Package.zip    the firmware files, zipped with the password VersionUpdateMng passes to ZipUtility
-// DordelixServer.exe host:port folder webuiVersion [firmwareVersion [firmware files...]]
-// With no firmware files given it serves the built keeper stand-in and the libraries it needs.
+// DordelixServer.exe host:port folder webuiVersion
+// The firmware files (version 1.0.0) are the built keeper stand-in and the libraries it needs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,20 +28,14 @@ namespace DordelixServer_ns
         {
             if (args.Length < 3)
             {
-                Console.WriteLine("usage: DordelixServer.exe host:port folder webuiVersion [firmwareVersion [firmware files...]]");
+                Console.WriteLine("usage: DordelixServer.exe host:port folder webuiVersion");
                 return 2;
             }
             string folder = Path.GetFullPath(args[1]);
-            string firmwareVersion = args.Length > 3 ? args[3] : "1.0.0";
             List<string> files = new List<string>();
-            for (int i = 4; i < args.Length; i++) files.Add(Path.GetFullPath(args[i]));
-            if (files.Count == 0)
-            {
-                string here = AppDomain.CurrentDomain.BaseDirectory;
-                foreach (string name in new[] { "DordelixKeeper.exe", "CsUtility.dll", "LitJSON.dll", "websocket-sharp.dll" })
-                    files.Add(Path.Combine(here, name));
-            }
-            MakeFiles(folder, args[2], firmwareVersion, files);
+            foreach (string name in new[] { "DordelixKeeper.exe", "CsUtility.dll", "LitJSON.dll", "websocket-sharp.dll" })
+                files.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
+            MakeFiles(folder, args[2], "1.0.0", files);
             Serve(args[0], folder);
             return 0;
         }

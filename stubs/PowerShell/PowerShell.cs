@@ -1,7 +1,7 @@
 // Stand-in for System.Management.Automation's PowerShell, which has no net48 build that runs here.
 // Only what CsUtility_ns.PsCmdRun calls: the script runs in the pwsh program (PATH, else
-// ~/.dotnet/tools/pwsh), each output line comes back as a PSObject, and HadErrors is set when pwsh
-// wrote to its error stream or ended with a non-zero code.
+// ~/.dotnet/tools/pwsh), each output line comes back as a PSObject, each error line as an ErrorRecord
+// in Streams.Error, and HadErrors is set when pwsh wrote to its error stream or ended with a non-zero code.
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -17,12 +17,24 @@ namespace System.Management.Automation
         public override string ToString() { return BaseObject == null ? "" : BaseObject.ToString(); }
     }
 
+    public sealed class ErrorRecord
+    {
+        private readonly string m_text;
+        internal ErrorRecord(string text) { m_text = text; }
+        public override string ToString() { return m_text; }
+    }
+
+    public sealed class PSDataStreams
+    {
+        public Collection<ErrorRecord> Error { get; } = new Collection<ErrorRecord>();
+    }
+
     public sealed class PowerShell : IDisposable
     {
         private readonly StringBuilder m_script = new StringBuilder();
 
         public bool HadErrors { get; private set; }
-        public string ErrorText { get; private set; } = "";
+        public PSDataStreams Streams { get; } = new PSDataStreams();
 
         public static PowerShell Create() { return new PowerShell(); }
 
@@ -56,8 +68,11 @@ namespace System.Management.Automation
                         output.Add(new PSObject(line));
                     }
                     p.WaitForExit();
-                    ErrorText = errTask.Result.Trim();
-                    HadErrors = ErrorText.Length > 0 || p.ExitCode != 0;
+                    foreach (string err in errTask.Result.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        Streams.Error.Add(new ErrorRecord(err.TrimEnd('\r')));
+                    }
+                    HadErrors = Streams.Error.Count > 0 || p.ExitCode != 0;
                     return output;
                 }
             }

@@ -44,7 +44,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Profile
     {
-        public string m_browsingDataDir = "";
+        internal string m_browsingDataDir = "";
 
         public Task ClearBrowsingDataAsync()
         {
