@@ -1,7 +1,7 @@
 // Stand-in for the Fleck WebSocket server, which is not served here: only what WsServerBase and
 // FleckLog use. The work is handed on to websocket-sharp's server; the subprotocol given is the one
-// the service serves, so a client asking for another one fails its handshake and one asking for
-// none is let in.
+// the service serves, so a client asking for another one is refused in its handshake and one asking
+// for none is let in.
 using System;
 using System.Net;
 using System.Security.Authentication;
@@ -60,6 +60,7 @@ namespace Fleck
                 if (!string.IsNullOrEmpty(m_subProtocol))
                 {
                     behavior.Protocol = m_subProtocol;
+                    behavior.OriginValidator = origin => behavior.asksForNoneOr(m_subProtocol);
                 }
                 config(behavior.m_connection);
                 return behavior;
@@ -83,6 +84,19 @@ namespace Fleck
             }
 
             public bool isOpen => State == WebSocketState.Open;
+
+            // checked in the handshake, before the session opens: a refused client gets no connection
+            public bool asksForNoneOr(string subProtocol)
+            {
+                bool asksForAny = false;
+                foreach (string protocol in Context.SecWebSocketProtocols)
+                {
+                    if (protocol == subProtocol) return true;
+                    asksForAny = true;
+                }
+                return !asksForAny;
+            }
+
             public void send(string msg) { Send(msg); }
             public void send(byte[] bs) { Send(bs); }
             public void close() { Sessions.CloseSession(ID); }

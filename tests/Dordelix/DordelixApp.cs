@@ -153,6 +153,7 @@ namespace Dordelix.Tests.DordelixProgram
                 Thread.Sleep(500);
                 int[] box = FindWindow(title);
                 if (box != null) Run("xdotool", "windowraise " + box[0]);
+                w = FindWindow(text) ?? w; // a box is first drawn away from its centred place
                 Click(w[1], w[2]);
                 if (Wait.Until(() => !stays(), 2000)) break;
                 // a click that did not land: the box's key for the same button, with the pointer over it
