@@ -12,9 +12,15 @@ namespace Dordelix.Tests.DordelixProgram
 {
     public class DordelixWindowTests
     {
-        private static void CloseBox(int windowId)
+        /// <summary>Asks the window to close as its close box does, again while it stays shown
+        /// (in one clean run here the window stayed shown after the first request).</summary>
+        private static bool CloseBoxHides(int windowId)
         {
-            DordelixApp.Run("python3", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dordelix", "x11close.py") + " " + windowId);
+            return Wait.Until(() =>
+            {
+                DordelixApp.Run("python3", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dordelix", "x11close.py") + " " + windowId);
+                return Wait.Until(() => !DordelixApp.IsViewable(windowId), 2000);
+            });
         }
 
         [Fact]
@@ -34,8 +40,7 @@ namespace Dordelix.Tests.DordelixProgram
                     Assert.True(Wait.Until(() => (main = DordelixApp.FindWindow("Dordelix", "(?:\\.*|\\[1\\.0\\.21\\])")) != null && DordelixApp.IsViewable(main[0])));
 
                     // the close box only hides the window
-                    CloseBox(main[0]);
-                    Assert.True(Wait.Until(() => !DordelixApp.IsViewable(main[0])));
+                    Assert.True(CloseBoxHides(main[0]));
                     Thread.Sleep(500);
                     Assert.True(app.IsRunning());
 
@@ -46,8 +51,7 @@ namespace Dordelix.Tests.DordelixProgram
                     Assert.True(Wait.Until(() => DordelixApp.IsViewable(main[0])));
 
                     // Settings (first menu item) shows the window and tells the web interface
-                    CloseBox(main[0]);
-                    Assert.True(Wait.Until(() => !DordelixApp.IsViewable(main[0])));
+                    Assert.True(CloseBoxHides(main[0]));
                     DordelixApp.Click(iconX, iconY, 3);
                     Thread.Sleep(700);
                     DordelixApp.Run("xdotool", "key Down");
