@@ -16,14 +16,11 @@ namespace Dordelix
         public static void TaskFunc_MsgBox_RestartOrExit(object param)
         {
             DordelixFormMessageBoxAttrib attrib = (DordelixFormMessageBoxAttrib)param;
-            if (MessageBox.Show(attrib.m_contentStr, attrib.m_titleStr, MessageBoxButtons.OKCancel) == DialogResult.OK)
+            bool isRestart = MessageBox.Show(attrib.m_contentStr, attrib.m_titleStr, MessageBoxButtons.OKCancel) == DialogResult.OK;
+            Dordelix.sm_instance.DordelixExit_Click(null, null);
+            if (isRestart)
             {
-                Dordelix.sm_instance.DordelixExit_Click(null, null);
                 Application.Restart();
-            }
-            else
-            {
-                Dordelix.sm_instance.DordelixExit_Click(null, null);
             }
         }
     }

@@ -23,6 +23,7 @@ namespace DordelixServer_ns
     class Program
     {
         const string cm_packagePassword = "<PACKAGE_PASSWORD>";
+        const string cm_firmwareVersion = "1.0.0";
 
         static int Main(string[] args)
         {
@@ -35,12 +36,12 @@ namespace DordelixServer_ns
             List<string> files = new List<string>();
             foreach (string name in new[] { "DordelixKeeper.exe", "CsUtility.dll", "LitJSON.dll", "websocket-sharp.dll" })
                 files.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
-            MakeFiles(folder, args[2], "1.0.0", files);
+            MakeFiles(folder, args[2], files);
             Serve(args[0], folder);
             return 0;
         }
 
-        static void MakeFiles(string folder, string webuiVersion, string firmwareVersion, List<string> files)
+        static void MakeFiles(string folder, string webuiVersion, List<string> files)
         {
             Directory.CreateDirectory(folder);
             var webui = new WebUiVersionInfo_st { m_webui_version = webuiVersion };
@@ -48,8 +49,8 @@ namespace DordelixServer_ns
             File.WriteAllText(Path.Combine(folder, "index.html"), "<html><head><title>Dordelix</title></head><body>Dordelix</body></html>");
 
             var ver = new VersionDownloadInfo_st();
-            ver.m_version = firmwareVersion;
-            ver.m_drvcmp_version = firmwareVersion;
+            ver.m_version = cm_firmwareVersion;
+            ver.m_drvcmp_version = cm_firmwareVersion;
             ver.m_dordelixAssemblyVersion = typeof(WebUiVersionInfo_st).Assembly.GetName().Version.ToString();
             ver.m_newSetupFileDownloadPageUrl = "http://127.0.0.1/";
             string zipPath = Path.Combine(folder, "Package.zip");
