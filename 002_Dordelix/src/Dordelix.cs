@@ -959,6 +959,7 @@ namespace Dordelix
             //===== dordelix app close
             Dordelix_Closed(null, null);
 
+            this.DordelixNotifyIcon.Dispose();
             this.Dispose();
             this.Close();
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CsUtility_ns;
 using Xunit;
@@ -19,6 +21,7 @@ namespace Dordelix.Tests.CsUtility
             using (var p = System.Diagnostics.Process.Start("chmod", "+x " + fakes + "/netcfg " + fakes + "/ipconfig " + fakes + "/netsh")) p.WaitForExit();
             Environment.SetEnvironmentVariable("PATH", fakes + ":" + m_oldPath + ":" + Environment.GetEnvironmentVariable("HOME") + "/.dotnet/tools");
             Environment.SetEnvironmentVariable("FAKE_NETCFG_STATE", Path.Combine(m_dir, "state"));
+            Environment.SetEnvironmentVariable("FAKE_ADAPTER_STATE", Path.Combine(m_dir, "adapter"));
             Directory.CreateDirectory(Path.Combine(m_dir, "store"));
             Environment.SetEnvironmentVariable("DORDELIX_DRIVER_STORE_DIR", Path.Combine(m_dir, "store"));
             Environment.SetEnvironmentVariable("FAKE_OS_CAPTION", "Microsoft Windows 10 Pro");
@@ -36,7 +39,16 @@ namespace Dordelix.Tests.CsUtility
             string inf = Path.Combine(m_dir, "yhxcmp.inf");
             File.WriteAllText(inf, "; Dordelix Network Ver: 1.0.5\n");
             bool restart = true;
-            Assert.True(DordelixCmpMng.StartMaintainCmp(inf, "1.0.5", "", ref restart));
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try { Assert.True(DordelixCmpMng.StartMaintainCmp(inf, "1.0.5", "", ref restart)); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("execute ps for [AllIncConfigSet] -- successed", log.ToString());
+            Assert.Contains("SetIsEnabledDordelixCmp() result: [set is enabled dordelix cmp: enabled is 1 : \nset is enabled dordelix cmp complete]", log.ToString());
+            // every offload setting and the IPv6 binding of the fake adapter disabled, the component's binding enabled
+            string adapter = File.ReadAllText(Path.Combine(m_dir, "adapter"));
+            Assert.Equal(new[] { "\"MS_mugencmp\": true" }, Regex.Matches(adapter, "\"\\w+\": (true|\"RxTxEnabled\")").Cast<Match>().Select(m => m.Value));
             Assert.False(restart);
             Assert.Equal("1.0.5", File.ReadAllText(Path.Combine(m_dir, "state")).Trim());
             Assert.Equal("10", DordelixCmpMng.sm_winOsVersionNumStr);
@@ -69,7 +81,8 @@ namespace Dordelix.Tests.CsUtility
             NetDrvMng.GetWinOsVersionDesc();
             Assert.Equal("Microsoft Windows Server 2016 Datacenter", NetDrvMng.att_lastRes);
 
-            // a command pwsh cannot find is reported as a failed run
+            // a command pwsh cannot find (no fakes on PATH) is reported as a failed run
+            Environment.SetEnvironmentVariable("PATH", m_oldPath);
             NetDrvMng.AllIncConfigSet();
             Assert.StartsWith("execute ps for [AllIncConfigSet] -- fail", (string)NetDrvMng.att_lastRes);
         }

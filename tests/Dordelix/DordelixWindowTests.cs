@@ -67,6 +67,7 @@ namespace Dordelix.Tests.DordelixProgram
                     DordelixApp.Run("xdotool", "key Return");
                     Assert.NotNull(web.WaitFor(1012));
                     Assert.True(Wait.Until(() => app.Log().Contains("[fixed ws ser] ... stop"), 20000));
+                    Assert.True(Wait.Until(() => !app.IsRunning(), 5000));
                 }
             }
             DordelixApp.Run("kill", "-9 " + tray.Id);

@@ -1,0 +1,3 @@
+param([string]$Name)
+. "$PSScriptRoot/FakeNetAdapter.ps1"
+Get-FakeAdapterSettings $Name Lso
