@@ -113,10 +113,11 @@ namespace CsUtility_ns
                 return;
             }
 
-            // A non-200 status returns here without closing the response.
+            // A non-200 status closes the response and returns here.
             if (res.StatusCode != HttpStatusCode.OK)
             {
                 ConsoleLog.LogWarning("[check version file] res.StatusCode != HttpStatusCode.OK : res.StatusCode = " + res.StatusCode.ToString());
+                res.Close();
                 return;
             }
 
@@ -128,13 +129,24 @@ namespace CsUtility_ns
             int currentByte = 0;
             List<byte[]> buffeList = new List<byte[]>();
             // Each read is copied into its own exact-size chunk, because the shared 20480-byte
-            // buffer is overwritten on the next read.
-            while ((currentByte = respStream.Read(bufferbyte, 0, bufferbyte.Length)) > 0)
+            // buffer is overwritten on the next read. A failed read closes the response and
+            // returns.
+            try
             {
-                byte[] curbytes = new byte[currentByte];
-                Array.Copy(bufferbyte, 0, curbytes, 0, currentByte);
-                buffeList.Add(curbytes);
-                allbyte += currentByte;
+                while ((currentByte = respStream.Read(bufferbyte, 0, bufferbyte.Length)) > 0)
+                {
+                    byte[] curbytes = new byte[currentByte];
+                    Array.Copy(bufferbyte, 0, curbytes, 0, currentByte);
+                    buffeList.Add(curbytes);
+                    allbyte += currentByte;
+                }
+            }
+            catch (Exception e)
+            {
+                ConsoleLog.LogWarning("[check version file] respStream.Read() -- fail, err : " + e?.ToString());
+                respStream.Close();
+                res.Close();
+                return;
             }
             // The chunks are joined in order. For example, reads of 20480 and 100 bytes give a
             // 20580-byte array.

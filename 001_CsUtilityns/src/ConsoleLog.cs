@@ -58,6 +58,7 @@ namespace CsUtility_ns
         public static void SetLogGatherServerUrl(string url)
         {
             sm_logSendUrl = url;
+            sm_isContinueThread = true;
             sm_thread = new Thread(new ThreadStart(CallbackThreadMethod));
             sm_thread.Name = "LogGatherToServerThread";
             sm_thread.IsBackground = true;
@@ -65,8 +66,8 @@ namespace CsUtility_ns
         }
         /// <summary>
         /// This blocks until the sender thread ends, which takes up to one loop pass of about 10 ms
-        /// plus any send in progress. The flag is not reset, so a later SetLogGatherServerUrl
-        /// thread exits at once.
+        /// plus any send in progress. A later SetLogGatherServerUrl sets the flag again and starts
+        /// a new thread.
         /// </summary>
         public static void CloseGatherToServerThread()
         {
@@ -226,7 +227,12 @@ namespace CsUtility_ns
         {
             string log_text = param as string;
             // Only the log calls queue this task, and they do so only while sm_fileWriter is set.
-            // The queue is drained in UpdateLogToLogFile.
+            // The queue is drained in UpdateLogToLogFile; lines still queued when the file was
+            // closed, or failed to reopen, are dropped.
+            if (sm_fileWriter == null)
+            {
+                return;
+            }
             sm_fileWriter.WriteLine(log_text);
             sm_fileWriter.Flush();
             DateTime localcreateDt = DateTime.Now.ToLocalTime();
@@ -294,13 +300,21 @@ namespace CsUtility_ns
             if (res.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 Console.WriteLine("[logsend] res.StatusCode != HttpStatusCode.OK : res.StatusCode = " + res.StatusCode.ToString());
+                res.Close();
                 return;
             }
 
             string context = null;
             Stream respStream = res.GetResponseStream();
             StreamReader readerObj = new StreamReader(respStream, Encoding.UTF8);
-            context = readerObj.ReadToEnd();
+            try
+            {
+                context = readerObj.ReadToEnd();
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("[logsend] readerObj.ReadToEnd() -- fail, err : " + e?.ToString());
+            }
 
             Console.WriteLine("[logsend] http response body : " + context);
 
@@ -311,7 +325,7 @@ namespace CsUtility_ns
 
         /// <summary>
         /// The log directory is taken from the part of the base path before its last '/' or,
-        /// failing that, '\\'. With no separator this becomes "/".
+        /// failing that, '\\'. With no separator it is the working directory, "./".
         /// </summary>
         private static void deleteOverTimeLogFile()
         {
@@ -325,6 +339,10 @@ namespace CsUtility_ns
             for (int i = 0; i < dirsign; i++)
             {
                 dirstr += sm_logFileDirAndFileName[i];
+            }
+            if (dirsign < 0)
+            {
+                dirstr = ".";
             }
             dirstr += "/";
             List<string> rm_fileList = new List<string>();

@@ -53,6 +53,9 @@ namespace CsUtility_ns
 			{
 				cth.endThread();
 			}
+			// Ended threads leave the pool, so startPool can fill it again.
+			this.m_threadList.Clear();
+			m_appendThreadIndex = 0;
 		}
 
 		private List<CsThread> m_threadList = new List<CsThread>();

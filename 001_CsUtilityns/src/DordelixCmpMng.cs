@@ -219,10 +219,16 @@ namespace CsUtility_ns {
             if (!string.IsNullOrEmpty(winOsVerionDesc)) {
                 char[] chars_FF = new char[] { ' ' };
                 // Tokens are matched whole, so "10.0.14393.3686" matches nothing, and the last
-                // matching token wins. Example: "Microsoft Windows Server 2016 Datacenter Version
-                // 10.0.14393.3686" gives "2016"; "Microsoft(R) Windows(R) Server Technical Preview
-                // 4" gives "".
+                // matching token wins. A bracketed version such as "10.0.22000.160]" (case 1, 2)
+                // counts as its major number, "10". Example: "Microsoft Windows Server 2016
+                // Datacenter Version 10.0.14393.3686" gives "2016"; "Microsoft(R) Windows(R) Server
+                // Technical Preview 4" gives "".
                 string[] segs_FF = winOsVerionDesc.Split(chars_FF);
+                for (int i = 0; i < segs_FF.Length; i++) {
+                    if (segs_FF[i].EndsWith("]")) {
+                        segs_FF[i] = segs_FF[i].Split('.')[0];
+                    }
+                }
                 if(segs_FF!=null && segs_FF.Length > 0) {
                     foreach(var item in segs_FF) {
                         if (item == "8" || item == "08") {

@@ -98,9 +98,15 @@ namespace CsUtility_ns
 					ConsoleLog.LogWarning( "file exist : " + fn );
 					return false;
 				}
-				fs.Write( bs, 0, bs.Length );
-				fs.Close();//写入后，保存文件
-				fs.Dispose();
+				try
+				{
+					fs.Write( bs, 0, bs.Length );
+				}
+				finally
+				{
+					fs.Close();//写入后，保存文件
+					fs.Dispose();
+				}
 				
 			}
 			catch( Exception e )
@@ -223,8 +229,9 @@ namespace CsUtility_ns
 				curExtname = tp.Substring( extIndex );
 				if( curExtname == "." + extname )
 				{
-					// Example: "C:\d\report.txt" with "txt" gives "report".
-					tp = tp.Replace( "." + extname, "" );
+					// Example: "C:\d\report.txt" with "txt" gives "report"; only the final
+					// extension is cut, so "a.txt.txt" gives "a.txt".
+					tp = tp.Substring( 0, extIndex );
 					char[] sp = { '/' };
 					string[] sps = tp.Split( sp );
 					string onlyName = sps[ sps.Length - 1 ];

@@ -6,19 +6,20 @@ namespace CsUtility_ns
 	{
 		public FixedTimer()
 		{
-			FixedTimer.att_instCount++;
+			System.Threading.Interlocked.Increment( ref FixedTimer.sm_instCount );
 		}
 		~FixedTimer()
 		{
 			// This runs on the finalizer thread, so att_instCount counts instances not yet
 			// finalized, not live ones.
-			FixedTimer.att_instCount--;
+			System.Threading.Interlocked.Decrement( ref FixedTimer.sm_instCount );
 			ConsoleLog.Log( "FixedTimer instance be GC ..." );
 		}
 		public FixedTimerMng.DlgFixedTimerExecute att_executeDlg { get; private set; } = null;
 		public float att_cycle { get; private set; } = 0.0f;
 		public bool att_isNeedRemove { get; set; } = false;
-		public static long att_instCount { get; private set; } = 0;
+		public static long att_instCount { get { return System.Threading.Interlocked.Read( ref sm_instCount ); } }
+		private static long sm_instCount = 0;
 		/// <summary>
 		/// 初始化FixedTimer对象
 		/// </summary>

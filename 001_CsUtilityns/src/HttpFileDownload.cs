@@ -16,25 +16,27 @@ namespace CsUtility_ns
         public delegate void DlgDownloadProgress(bool isFialed,long totalLen, long downloadLen, string errstr);
         public static bool DownloadFile(string url, string localFn, DlgDownloadProgress downloadProgressDlg)
         {
+            HttpWebResponse webRes = null;
             try
             {
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(url);
-                HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
+                webRes = (HttpWebResponse)webReq.GetResponse();
                 long totalLength = webRes.ContentLength;
                 // A response without a positive Content-Length returns false. The callback is not
                 // called and no file is created.
                 if (totalLength <= 0)
                 {
+                    webRes.Close();
                     return false;
                 }
                 using (Stream srm = webRes.GetResponseStream())
                 { 
-                    // The parent folder is taken up to the last backslash and created if missing.
-                    // A path with no backslash makes Substring throw, and the catch below turns
-                    // that into false.
-                    if(!Directory.Exists(localFn.Substring(0, localFn.LastIndexOf('\\'))))
+                    // The parent folder is taken up to the last backslash or slash and created if
+                    // missing. A bare file name has no folder to create.
+                    int sepIndex = localFn.LastIndexOfAny(new char[] { '\\', '/' });
+                    if(sepIndex > 0 && !Directory.Exists(localFn.Substring(0, sepIndex)))
                     {
-                        Directory.CreateDirectory(localFn.Substring(0, localFn.LastIndexOf('\\')));
+                        Directory.CreateDirectory(localFn.Substring(0, sepIndex));
                     }
                     using (Stream stm = new FileStream(localFn, FileMode.Create))
                     {
@@ -70,6 +72,10 @@ namespace CsUtility_ns
             catch (Exception exp)
             {
                 ConsoleLog.LogWarning("DownloadFile() fail -- exp : " + exp.Message);
+                if (webRes != null)
+                {
+                    webRes.Close();
+                }
                 if (downloadProgressDlg != null)
                 {
                     downloadProgressDlg(true, -1, -1, exp.Message);

@@ -73,8 +73,14 @@ namespace CsUtility_ns
             {
                 foreach (KeyValuePair<string, string> kv in addHeaderDict)
                 {
-                    // Headers already present are replaced rather than appended as a second value.
-                    if (string.IsNullOrEmpty(httpWebRequest.Headers.Get(kv.Key)))
+                    // Restricted headers such as Content-Type or User-Agent are set through the
+                    // request's properties, since the header collection refuses them. Headers
+                    // already present are replaced rather than appended as a second value.
+                    if (WebHeaderCollection.IsRestricted(kv.Key))
+                    {
+                        SetRestrictedHeader(httpWebRequest, kv.Key, kv.Value);
+                    }
+                    else if (string.IsNullOrEmpty(httpWebRequest.Headers.Get(kv.Key)))
                     {
                         httpWebRequest.Headers.Add(kv.Key, kv.Value);
                     }
@@ -156,6 +162,8 @@ namespace CsUtility_ns
                     address += item.Length;
                 }
                 res.m_resBs = resBs;
+                streamReader.Close();
+                httpWebResponse.Close();
 
                 // Only 200 counts as success. Other statuses that reach here, such as 204, put the
                 // decoded body into m_errStr.
@@ -174,6 +182,18 @@ namespace CsUtility_ns
             }
             ConsoleLog.Log("http end --------------------------------------------------------------");
             return res;
+        }
+
+        private static void SetRestrictedHeader(HttpWebRequest httpWebRequest, string name, string value)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "accept": httpWebRequest.Accept = value; break;
+                case "content-type": httpWebRequest.ContentType = value; break;
+                case "referer": httpWebRequest.Referer = value; break;
+                case "user-agent": httpWebRequest.UserAgent = value; break;
+                default: ConsoleLog.LogWarning("header can not be set: " + name); break;
+            }
         }
 
         private static bool CheckValidationResult(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)

@@ -8,7 +8,7 @@ namespace CsUtility_ns {
     static public class LaunchhArgs { 
         /// <summary>
         /// Shared by every call; it is never cleared, so a second ParseArgs with an already stored
-        /// name throws at Add.
+        /// name replaces its value.
         /// </summary>
         static private Dictionary<string,string> sm_argDict = new Dictionary<string, string>();
 
@@ -30,8 +30,8 @@ namespace CsUtility_ns {
             }
 
             for (int i = 0; i < args.Length; i += 2) {                
-                // Dictionary.Add throws ArgumentException on a repeated name, such as "-p 1 -p 2".
-                sm_argDict.Add(args[i],args[i+1]);
+                // A repeated name, such as "-p 1 -p 2", keeps the last value.
+                sm_argDict[args[i]] = args[i+1];
                 if (isPrintParams) {
                     ConsoleLog.Log("    "+args[i]+" "+args[i+1]);
                 }

@@ -322,14 +322,14 @@ namespace CsUtility_ns
         }
 
         /// <summary>
-        /// Deletes every driver store package named "yhxcmp.inf". Each DeleteDriver result
-        /// overwrites the flag, so the success message reflects only the last matching package, and
-        /// no match at all reports fail.
+        /// Deletes every driver store package named "yhxcmp.inf". Success needs every matching
+        /// package deleted; a failed delete, or no match at all, reports fail.
         /// </summary>
         public static void DeleteDordelixCmp()
         {
             NetDrvMng.att_lastRes = null;
             bool isDriverRemove = false;
+            bool isAnyRemoveFail = false;
             global::Rapr.Utils.DismUtil DismUtilObj = new global::Rapr.Utils.DismUtil();
             foreach (global::Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
             {
@@ -338,10 +338,11 @@ namespace CsUtility_ns
                     // The second argument is passed as false for every package. What it controls
                     // is decided inside DismUtil.DeleteDriver.
                     isDriverRemove = DismUtilObj.DeleteDriver(DriverStoreObj, false);
+                    isAnyRemoveFail |= !isDriverRemove;
                 }
             }
 
-            if (true == isDriverRemove)
+            if (true == isDriverRemove && false == isAnyRemoveFail)
             {
                 NetDrvMng.att_lastRes = "delete dordelix cmp [yhxcmp.inf] -- successed";
             }
@@ -352,23 +353,25 @@ namespace CsUtility_ns
         }
 
         /// <summary>
-        /// Same pattern as DeleteDordelixCmp for "cnnctfy4_lwf.inf": only the last package's delete
-        /// result decides success, and no match reports fail.
+        /// Same pattern as DeleteDordelixCmp for "cnnctfy4_lwf.inf": every matching package must be
+        /// deleted for success, and no match reports fail.
         /// </summary>
         public static void DeleteConnectifyCmp()
         {
             NetDrvMng.att_lastRes = null;
             bool isDriverRemove = false;
+            bool isAnyRemoveFail = false;
             global::Rapr.Utils.DismUtil DismUtilObj = new global::Rapr.Utils.DismUtil();
             foreach (global::Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
             {
                 if (DriverStoreObj.DriverInfName == "cnnctfy4_lwf.inf")
                 {
                     isDriverRemove = DismUtilObj.DeleteDriver(DriverStoreObj, false);
+                    isAnyRemoveFail |= !isDriverRemove;
                 }
             }
 
-            if (true == isDriverRemove)
+            if (true == isDriverRemove && false == isAnyRemoveFail)
             {
                 NetDrvMng.att_lastRes = "delete connecitfy cmp [cnnctfy4_lwf.inf] -- successed";
             }
@@ -862,6 +865,7 @@ namespace CsUtility_ns
             }
 
             Collection<PSObject> ret_obj = (Collection<PSObject>)output_obj;
+            int v_lineCount = 0;
             foreach (PSObject obj in ret_obj)
             {
                 string v_str = obj.BaseObject as string;
@@ -869,13 +873,14 @@ namespace CsUtility_ns
                 {
                     continue;
                 }
+                ++v_lineCount;
                 ConsoleLog.Log("IsHaveWifiNet->infostr: " + v_str);
             }
 
-            // Counts every returned object, including the empty lines skipped above. A result of
-            // zero or one line is taken to mean netsh found no wireless interface, while any
-            // longer listing counts as present.
-            if (1 >= ret_obj.Count)
+            // Counts the non-empty lines only. A result of zero or one line (such as netsh's
+            // no-interface message after a blank line) is taken to mean netsh found no wireless
+            // interface, while any longer listing counts as present.
+            if (1 >= v_lineCount)
             {
                 NetDrvMng.att_lastRes = false;
                 return;
@@ -1036,15 +1041,17 @@ namespace CsUtility_ns
                            "else\n" +
                            "{\n" +
                            "'Hotspot is off! Turning it on'\n" +
-                           "Await($tetheringManager.StartTetheringAsync())([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n" +
+                           "$result = Await($tetheringManager.StartTetheringAsync())([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n" +
+                           "if ($result.Status -ne 'Success') { Write-Error ('start tethering failed, status : ' + $result.Status) }\n" +
                            "}\n";
 
             PsCmdRun.ExecutePsCmd(v_cmd, KeepHotspot_PsCallback, "is have wifi net");
         }
 
         /// <summary>
-        /// Stores only bool true or false, based on whether the script ran. The printed state lines
-        /// and the tethering result object are not examined.
+        /// Stores only bool true or false, based on whether the script ran without errors. The
+        /// script writes an error when the tethering result is not Success; the printed state
+        /// lines are not examined.
         /// </summary>
         private static void KeepHotspot_PsCallback(bool isSuccess, object input_obj, object output_obj, string errstr)
         {
@@ -1074,7 +1081,7 @@ namespace CsUtility_ns
             }
 
             // KeepHotspot's callback stores only true or false, depending on whether the script
-            // ran. The script's own text output is not inspected.
+            // ran without errors; a tethering start that fails is written as an error.
             NetDrvMng.KeepHotspot();
             if (false == (bool)NetDrvMng.att_lastRes)
             {
@@ -1182,7 +1189,8 @@ namespace CsUtility_ns
             if (false == isOpen)
             {
                 v_cmd += "if ($tetheringManager.TetheringOperationalState -eq 1){\n";
-                v_cmd += "Await ($tetheringManager.StopTetheringAsync()) ([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n";
+                v_cmd += "$result = Await ($tetheringManager.StopTetheringAsync()) ([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n";
+                v_cmd += "if ($result.Status -ne 'Success') { Write-Error ('stop tethering failed, status : ' + $result.Status) }\n";
                 v_cmd += "}\n";
             }
             else
@@ -1197,13 +1205,14 @@ namespace CsUtility_ns
                     "                    else\r\n" +
                     "                    {\r\n" +
                     "                        'Hotspot is off! Turning it on'\r\n" +
-                    "                        Await($tetheringManager.StartTetheringAsync())([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\r\n" +
+                    "                        $result = Await($tetheringManager.StartTetheringAsync())([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\r\n" +
+                    "                        if ($result.Status -ne 'Success') { Write-Error ('start tethering failed, status : ' + $result.Status) }\r\n" +
                     "                    }\r\n" +
                     "                ";
             }
-            // The callback keeps the last non-empty line, so a run that completes stores "success"
-            // whatever the tethering result was. Removing this line would make the stored value
-            // depend on the branch taken instead.
+            // The callback keeps the last non-empty line, so a run without errors stores "success".
+            // A start or stop whose result is not Success writes an error, so the callback stores
+            // the failure instead.
             v_cmd += "'success'\n";
             PsCmdRun.ExecutePsCmd(v_cmd, OpenOrCloseHotspot_PsCallback, "open or close hotspot");
         }
@@ -1317,19 +1326,26 @@ namespace CsUtility_ns
             v_cmd += "$netTask.Wait(-1) | Out-Null\n";
             v_cmd += "$netTask.Result\n";
             v_cmd += "}\n";
+            v_cmd += "Function AwaitAction($WinRtAction)\n";
+            v_cmd += "{\n";
+            v_cmd += "$asTask = ([System.WindowsRuntimeSystemExtensions].GetMethods() | ? { $_.Name -eq 'AsTask' -and $_.GetParameters().Count -eq 1 -and !$_.IsGenericMethod })[0]\n";
+            v_cmd += "$netTask = $asTask.Invoke($null, @($WinRtAction))\n";
+            v_cmd += "$netTask.Wait(-1) | Out-Null\n";
+            v_cmd += "}\n";
             v_cmd += "$connectionProfile = [Windows.Networking.Connectivity.NetworkInformation, Windows.Networking.Connectivity, ContentType = WindowsRuntime]::GetInternetConnectionProfile()\n";
             v_cmd += "$tetheringManager = [Windows.Networking.NetworkOperators.NetworkOperatorTetheringManager, Windows.Networking.NetworkOperators, ContentType = WindowsRuntime]::CreateFromConnectionProfile($connectionProfile)\n";
             v_cmd += "$accessPoint = $tetheringManager.GetCurrentAccessPointConfiguration()\n";
             v_cmd += "$accessPoint.Ssid = '" + EscapePsSingleQuoted(ssid) + "'\n";
             v_cmd += "$accessPoint.Passphrase = '" + EscapePsSingleQuoted(password) + "'\n";
-            // ConfigureAccessPointAsync is not awaited, so StartTetheringAsync can begin before
-            // the new configuration is applied. Its async result object also becomes part of the
-            // output.
-            v_cmd += "$tetheringManager.ConfigureAccessPointAsync($accessPoint)\n";
+            // ConfigureAccessPointAsync is awaited, so StartTetheringAsync begins only after the
+            // new configuration is applied.
+            v_cmd += "AwaitAction ($tetheringManager.ConfigureAccessPointAsync($accessPoint))\n";
             // Starting tethering after the configure call is what lets the hotspot come up with
             // the new name and password.
-            v_cmd += "Await ($tetheringManager.StartTetheringAsync()) ([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n";
-            // The callback keeps the last non-empty line, so completion stores "success".
+            v_cmd += "$result = Await ($tetheringManager.StartTetheringAsync()) ([Windows.Networking.NetworkOperators.NetworkOperatorTetheringOperationResult])\n";
+            v_cmd += "if ($result.Status -ne 'Success') { Write-Error ('start tethering failed, status : ' + $result.Status) }\n";
+            // The callback keeps the last non-empty line, so completion stores "success"; a start
+            // that fails writes an error, so the callback stores the failure instead.
             v_cmd += "'success'\n";
             PsCmdRun.ExecutePsCmd(v_cmd, SetHotsoptCfg_PsCallback, "set hotspot cfg");
         }

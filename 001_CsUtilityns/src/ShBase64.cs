@@ -178,12 +178,13 @@ namespace CsUtility_ns
         {
             try
             {
-                // FileMode.Open with default sharing fails if the file is missing or another
+                // The file is opened for reading only; this fails if the file is missing or another
                 // process holds it for writing.
-                using (FileStream file = new FileStream(filePath, FileMode.Open))
+                using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
+                    md5.Dispose();
 
                     StringBuilder sb = new StringBuilder();
                     for (int i = 0; i < retVal.Length; i++)
@@ -212,10 +213,11 @@ namespace CsUtility_ns
         {
             try
             {
-                using (FileStream file = new FileStream(filePath, FileMode.Open))
+                using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
+                    md5.Dispose();
                     return retVal;
                 }
             }
@@ -236,6 +238,7 @@ namespace CsUtility_ns
             {
                 MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(bs);
+                md5.Dispose();
 
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)

@@ -464,9 +464,8 @@ namespace Dordelix
             CoreWebView2Environment webviewEnv = null;
 
             // 参见 Chromium 命令行参数
-            CoreWebView2EnvironmentOptions option = new CoreWebView2EnvironmentOptions("-disable-web-security --user-data-dir=" + dordelixTempDir);
+            CoreWebView2EnvironmentOptions option = new CoreWebView2EnvironmentOptions("--user-data-dir=" + dordelixTempDir);
             /*
-                "-disable-web-security":禁止同源策略, 允许跨域请求, 
                 "--user-data-dir=...":指定浏览器环境的缓存数据存放地址, 
              */
 
@@ -503,15 +502,15 @@ namespace Dordelix
             HttpHelperRes webVerInfoReq = new HttpHelperRes();
             for (int retryTimes = 0; retryTimes < 3; retryTimes++)
             {
-                webVerInfoReq = CsUtility_ns.HttpHelper.SyncHttpRequest("GET",
-                Program.cm_webuiVersionFileUrl, reqHeaders, "", 5000);
+                webVerInfoReq = await System.Threading.Tasks.Task.Run(() => CsUtility_ns.HttpHelper.SyncHttpRequest("GET",
+                Program.cm_webuiVersionFileUrl, reqHeaders, "", 5000));
 
                 if (webVerInfoReq.m_isReqOk)
                 {
                     break;
                 }
 
-                Thread.Sleep(100);
+                await System.Threading.Tasks.Task.Delay(100);
             }
 
             WebUiVersionInfo_st onlineVerInfo = null;
@@ -651,7 +650,7 @@ namespace Dordelix
             try
             {
                 //
-                e.Cancel = true;
+                e.Cancel = e.CloseReason != CloseReason.WindowsShutDown; // 关机或注销时不阻止关闭
 
 
                 this.Visible = false;
@@ -743,6 +742,7 @@ namespace Dordelix
                 else
                 {
                     this.DordelixExit_Click(null, null);
+                    return;
                 }
             }
 

@@ -304,6 +304,7 @@ namespace Dordelix
             if (res.StatusCode != HttpStatusCode.OK)
             {
                 ConsoleLog.LogWarning("[check version file] res.StatusCode != HttpStatusCode.OK : res.StatusCode = " + res.StatusCode);
+                res.Close();
                 if (sm_Instance.m_retryCheckAndUpdateCount < 2)
                 {
                     sm_Instance.m_retryCheckAndUpdateCount++;
@@ -327,7 +328,29 @@ namespace Dordelix
             int readLen_all = 0;
             do
             {
-                readLen = st.Read(readBuff, 0, readBuff.Length);
+                try
+                {
+                    readLen = st.Read(readBuff, 0, readBuff.Length);
+                }
+                catch (Exception exp)
+                {
+                    ConsoleLog.LogWarning("[check version file] st.Read() -- fail, err : " + exp);
+                    st.Close();
+                    res.Close();
+                    if (sm_Instance.m_retryCheckAndUpdateCount < 2)
+                    {
+                        sm_Instance.m_retryCheckAndUpdateCount++;
+                        sm_Instance.m_forWebUiTaskSet.appendTask(new TaskSet.TaskAndFunc(sm_Instance.startFirmwarePrepare_step01, null));
+                    }
+                    else
+                    {
+                        var param = new DordelixFormMessageBoxAttrib();
+                        param.m_titleStr = "Dordelix--提示:";
+                        param.m_contentStr = "固件準備失敗_Step01_02 \n\n請檢查您的網路情況 \n\n點擊[確定]重啓(Dordelix), 點擊[取消]關閉";
+                        Dordelix.sm_instance.appendMainTimeTask_AtProblem(new TaskSet.TaskAndFunc(DordelixFormMessageBox.TaskFunc_MsgBox_RestartOrExit, param));
+                    }
+                    return;
+                }
                 if (readLen <= 0)
                 {
                     break;

@@ -37,12 +37,15 @@ namespace SetupLaunch_ns
                         if (!process.HasExited)
                         {
                             // A window that accepts the close message gets a short grace period,
-                            // but the process is killed either way.
+                            // then the process is killed unless it has exited meanwhile.
                             if (process.CloseMainWindow())
                             {
                                 System.Threading.Thread.Sleep(200);
                             }
-                            process.Kill();
+                            if (!process.HasExited)
+                            {
+                                process.Kill();
+                            }
 
                             bRet = true;
                         }
@@ -67,12 +70,21 @@ namespace SetupLaunch_ns
             ShutdownExistProcess("DordelixKeeper", false);
 
             //取當前路徑
-            string currentDir = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.Replace("\\DordelixSetup.exe", "");
+            string currentDir = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             string setupFile = currentDir + "\\InstallFile\\setup.exe";
 
             //是否需要安裝vcredist_2017_x64
             if (SetupRegCtrl.IsNeedSetupVcRedistX64())
-                System.Diagnostics.Process.Start(currentDir + "\\InstallFile\\VC_redist.x64.exe", "/install /quiet").WaitForExit();
+            {
+                try
+                {
+                    System.Diagnostics.Process.Start(currentDir + "\\InstallFile\\VC_redist.x64.exe", "/install /quiet").WaitForExit();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("StartProcess() -- fail, exp : " + ex.Message);
+                }
+            }
 
             if (System.Windows.Forms.MessageBox.Show(   "安裝前建議關閉殺毒程式\n\n或添加[Dordelix]為信任程式\n\n"+
                                                         "[Dordelix]程式絕無有害行爲請放心安裝\n\n" +

@@ -119,6 +119,7 @@ namespace DordelixSetupCtrl
                 foreach (Process pcs in pcss) {
                     if (pcs != null && !pcs.HasExited) {
                         pcs.Kill();
+                        pcs.WaitForExit();
                         rtv = true;
                     }
                 }

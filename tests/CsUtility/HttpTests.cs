@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using CsUtility_ns;
 using Xunit;
 
@@ -27,13 +30,21 @@ namespace Dordelix.Tests.CsUtility
         [Fact]
         public void SyncRequestReadsTheBodyAndReportsErrors()
         {
-            using (var server = new LocalHttp(Serve))
+            string contentType = null, userAgent = null;
+            using (var server = new LocalHttp(ctx => { contentType = ctx.Request.ContentType; userAgent = ctx.Request.UserAgent; Serve(ctx); }))
             {
-                HttpHelperRes ok = HttpHelper.SyncHttpRequest("POST", server.m_prefix + "x", null, "body text", 5000);
+                // headers the request only takes through its properties are given in the dictionary too
+                var headers = new Dictionary<string, string> { { "Content-Type", "text/plain" }, { "User-Agent", "DordelixTest" } };
+                HttpHelperRes ok = HttpHelper.SyncHttpRequest("POST", server.m_prefix + "x", headers, "body text", 5000);
                 Assert.True(ok.m_isReqOk);
                 Assert.Equal("hello POST", ok.m_resStr);
                 Assert.Equal("body text", server.m_lastBody);
                 Assert.Equal("127.0.0.1", ok.m_serverIp);
+                Assert.Equal("text/plain", contentType);
+                Assert.Equal("DordelixTest", userAgent);
+
+                // each answer releases its connection, so later requests to the same server do not wait
+                for (int i = 0; i < 3; i++) Assert.True(HttpHelper.SyncHttpRequest("GET", server.m_prefix + "x", null, "", 5000).m_isReqOk);
 
                 HttpHelperRes bad = HttpHelper.SyncHttpRequest("GET", server.m_prefix + "missing", null, "", 5000);
                 Assert.False(bad.m_isReqOk);
@@ -62,6 +73,29 @@ namespace Dordelix.Tests.CsUtility
                 Assert.Equal("mine", other);
                 Assert.False(AsyncHttpHelper.StartHttpRequest("not a url", "GET", "text/plain", "", ar => { }, null));
             }
+
+            // a connection that drops while the body is read ends the download callback with a warning, not the process
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient c = listener.AcceptTcpClient())
+                {
+                    NetworkStream st = c.GetStream();
+                    st.Read(new byte[4096], 0, 4096);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n1000\r\n" + new string('a', 100));
+                    st.Write(head, 0, head.Length);
+                }
+            }) { IsBackground = true }.Start();
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Assert.True(AsyncHttpHelper.StartHttpRequest("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", "GET", "text/plain", "", AsyncHttpHelper.RequestComplete_DownloadFileBs_Callback, null));
+                Assert.True(Wait.Until(() => log.ToString().Contains("respStream.Read() -- fail")));
+            }
+            finally { Console.SetOut(console); listener.Stop(); }
         }
 
         [Fact]

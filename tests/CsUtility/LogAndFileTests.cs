@@ -35,6 +35,19 @@ namespace Dordelix.Tests.CsUtility
                 ConsoleLog.UpdateLogToLogFile();
                 Assert.False(File.Exists(oldFile));
                 Assert.True(File.Exists(today));
+
+                // lines still queued when the file is closed are dropped without a failing task
+                var log = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(log);
+                try
+                {
+                    ConsoleLog.Log("queued line");
+                    ConsoleLog.CloseLogFile();
+                    ConsoleLog.UpdateLogToLogFile();
+                }
+                finally { Console.SetOut(console); }
+                Assert.DoesNotContain("task execute fail", log.ToString());
             }
         }
 
@@ -91,7 +104,12 @@ namespace Dordelix.Tests.CsUtility
 
             string fn = Path.Combine(Wait.TempDir(), "m.txt");
             File.WriteAllText(fn, "hello");
-            Assert.Equal("5D41402ABC4B2A76B9719D911017C592", ShBase64.GetMD5HashCodeFromFile(fn).ToUpperInvariant());
+            // the file is only read, so one another handle holds open for reading alone is hashed too
+            using (new FileStream(fn, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal("5D41402ABC4B2A76B9719D911017C592", ShBase64.GetMD5HashCodeFromFile(fn).ToUpperInvariant());
+                Assert.Equal("5D-41-40-2A-BC-4B-2A-76-B9-71-9D-91-10-17-C5-92", BitConverter.ToString(ShBase64.GetMD5HashBytesFromFile(fn)));
+            }
             Assert.Throws<Exception>(() => ShBase64.GetMD5HashCodeFromFile(fn + ".missing"));
         }
     }

@@ -52,6 +52,12 @@ namespace Dordelix.Tests.CsUtility
             Assert.False(restart);
             Assert.Equal("1.0.5", File.ReadAllText(Path.Combine(m_dir, "state")).Trim());
             Assert.Equal("10", DordelixCmpMng.sm_winOsVersionNumStr);
+
+            // a caption with the version in brackets counts by its major number
+            Environment.SetEnvironmentVariable("FAKE_OS_CAPTION", "Microsoft Windows [版本 10.0.22000.160]");
+            DordelixCmpMng.sm_winOsVersionNumStr = "";
+            Assert.True(DordelixCmpMng.StartMaintainCmp(inf, "1.0.5", "", ref restart));
+            Assert.Equal("10", DordelixCmpMng.sm_winOsVersionNumStr);
         }
 
         [Fact]
@@ -80,6 +86,10 @@ namespace Dordelix.Tests.CsUtility
             Environment.SetEnvironmentVariable("FAKE_OS_CAPTION", "Microsoft Windows Server 2016 Datacenter");
             NetDrvMng.GetWinOsVersionDesc();
             Assert.Equal("Microsoft Windows Server 2016 Datacenter", NetDrvMng.att_lastRes);
+
+            // netsh's blank line before its no-interface message is no wireless interface
+            NetDrvMng.IsHaveWifiNet();
+            Assert.False((bool)NetDrvMng.att_lastRes);
 
             // a command pwsh cannot find (no fakes on PATH) is reported as a failed run
             Environment.SetEnvironmentVariable("PATH", m_oldPath);

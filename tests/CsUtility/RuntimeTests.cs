@@ -20,7 +20,8 @@ namespace Dordelix.Tests.CsUtility
             Assert.Equal("127.0.0.1", LaunchhArgs.GetArgByName("-main_ip"));
             Assert.Equal("", LaunchhArgs.GetArgByName("-none"));
             Assert.Equal(" -main_ip 127.0.0.1 -x 1 ", LaunchhArgs.GetCombineParamStr());
-            Assert.Throws<ArgumentException>(() => LaunchhArgs.ParseArgs(new[] { "-x", "2" }, false));
+            Assert.True(LaunchhArgs.ParseArgs(new[] { "-x", "2" }, false));
+            Assert.Equal("2", LaunchhArgs.GetArgByName("-x"));
         }
 
         private class SmallIds : IdentityMng

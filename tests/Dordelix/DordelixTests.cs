@@ -174,4 +174,26 @@ namespace Dordelix.Tests.DordelixProgram
             cli.stopConnect();
         }
     }
+
+    public class FixedSerTests
+    {
+        private class KeyedFixedSer : global::Dordelix.FixedSer_ns.FixedSer
+        {
+            public KeyedFixedSer() : base("ws://127.0.0.1:" + LocalHttp.FreePort(), "CHANGE_ME_SECRET", "", "") { }
+            public void accept(string ip_port) { onAcceptPass(ip_port); }
+        }
+
+        [Fact]
+        public void ANewConnectionOnAKnownAddressKeepsTheAgentMadeForIt()
+        {
+            var ser = new KeyedFixedSer();
+            ser.accept("127.0.0.1:50000");
+            var old = ser.findAgtImpByIpPort("127.0.0.1:50000");
+            ser.accept("127.0.0.1:50000");
+            ser.updateSer(0.01f);
+            var now = ser.findAgtImpByIpPort("127.0.0.1:50000");
+            Assert.NotNull(now);
+            Assert.NotSame(old, now);
+        }
+    }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using global::PureNetSer;
 using Xunit;
 
@@ -67,6 +69,34 @@ namespace Dordelix.Tests.PureNetSer
                 Assert.Equal(new[] { "7:hello", "50000:abc" }, ser.agent.m_got);
             }
             ser.stopServer();
+        }
+
+        [Fact]
+        public void StoppingTheServerClosesItsSocketAndEndsItsCallbacks()
+        {
+            // a server that never received is stopped (its socket counts as not connected) and its port is free again
+            int port = LocalHttp.FreePort();
+            var idle = new RecSer();
+            idle.startServer(port);
+            idle.stopServer();
+            var again = new RecSer();
+            again.startServer(port);
+            again.stopServer();
+
+            // a stop while a datagram is being handled ends the receive loop, and the process lives on
+            var ser = new PureUdpSer();
+            var inHandler = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            ser.att_onAcceptFunc = (ep, buf) => true;
+            ser.att_onRecvFunc = (ep, buf) => { inHandler.Set(); release.Wait(); };
+            ser.startServer(port);
+            using (var cli = new UdpClient()) cli.Send(Frame(5, 7, "hello"), 13, "127.0.0.1", port);
+            Assert.True(inHandler.Wait(5000));
+            Task stop = Task.Run(() => ser.stopServer());
+            Assert.True(Wait.Until(() => !ser.isStarting()));
+            release.Set();
+            Assert.True(stop.Wait(5000));
+            Thread.Sleep(300);
         }
 
         [Fact]

@@ -54,12 +54,13 @@ namespace Dordelix.Tests.Setup
         }
 
         [Fact]
-        public void LauncherRunsTheRuntimeInstallerWhenTheVcKeyIsMissing()
+        public void LauncherRunsTheRuntimeInstallerWhenTheVcKeyIsMissingAndAsksEvenWhenThatFails()
         {
             Process p = StartLauncher(Wait.TempDir());
+            Assert.True(DordelixApp.ClickButton("Cancel", "Mugen安裝--提示:"));
             Assert.True(p.WaitForExit(10000));
-            Assert.NotEqual(0, p.ExitCode);
-            Assert.Contains("Cannot find the specified file", p.StandardError.ReadToEnd());
+            Assert.Equal(0, p.ExitCode);
+            Assert.Contains("StartProcess() -- fail, exp : Cannot find the specified file", p.StandardOutput.ReadToEnd());
         }
 
         [Fact]

@@ -18,17 +18,18 @@ namespace Dordelix.FixedSer_ns {
         /// Counts agents not yet finalized. It drops only when the garbage collector runs the
         /// finalizer, so it lags behind closed connections.
         /// </summary>
-        public static long att_instCount { get; private set; }
+        public static long att_instCount { get { return System.Threading.Interlocked.Read(ref sm_instCount); } }
+        static long sm_instCount = 0;
 
         public AgtType att_agtType { get; private set; }
 
         public FixedAgt(string ip_port, WsServerBase ser) : base(ip_port, ser) {
-            att_instCount++;
+            System.Threading.Interlocked.Increment(ref sm_instCount);
             ConsoleLog.Log("new <FixedAgt> agent connect ... ip_port : " + ip_port);
         }
 
         ~FixedAgt() {
-            att_instCount--;
+            System.Threading.Interlocked.Decrement(ref sm_instCount);
         }
 
         public override void update(float dt) {

@@ -58,10 +58,11 @@ namespace Dordelix.FixedSer_ns {
         protected override void onAcceptPass(string ip_port) {
             base.onAcceptPass(ip_port);
             lock (m_agentDict) {
-                // A new connection that reuses an existing ip:port key closes and replaces the old
-                // agent, so a key never maps to two agents.
+                // A new connection that reuses an existing ip:port key ends and replaces the old
+                // agent, so a key never maps to two agents. The socket under the key is already the
+                // new one, and nothing is queued for removal.
                 if (m_agentDict.ContainsKey(ip_port)) {
-                    this.closeSocket(ip_port);
+                    m_agentDict[ip_port].onClose();
                     m_agentDict.Remove(ip_port);
                 }
                 m_agentDict.Add(ip_port, this.createAgent(ip_port, this));

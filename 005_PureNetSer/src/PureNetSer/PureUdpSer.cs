@@ -62,7 +62,15 @@ namespace PureNetSer
             // stopped server instead of failing to receive again and killing the process.
             Socket serverSocket = m_serverSocket;
             m_serverSocket = null;
-            serverSocket.Shutdown(SocketShutdown.Both);
+            try
+            {
+                // A datagram socket that never received counts as not connected, and Shutdown
+                // throws; the socket is closed either way.
+                serverSocket.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException)
+            {
+            }
             serverSocket.Close();
             // The lock is needed because callbacks already in flight may still be reading or
             // changing the set.
@@ -306,9 +314,10 @@ namespace PureNetSer
             // A new RecvData is created for every receive, so the buffer and endpoint already
             // handed to handlers are never overwritten.
             var newRecvData = new RecvData(recvData.m_serverObj);
+            Socket serverSocket = recvData.m_serverObj.m_serverSocket;
             try
             {
-                recvData.m_serverObj.m_serverSocket.BeginReceiveFrom(newRecvData.m_buf, 0,
+                serverSocket.BeginReceiveFrom(newRecvData.m_buf, 0,
                     newRecvData.m_buf.Length, SocketFlags.None, ref newRecvData.m_endPoint,
                     recv_callback, newRecvData);//再次调用异步接收
             }
@@ -316,7 +325,12 @@ namespace PureNetSer
             {
                 ConsoleLog.LogWarning("[PureUdpSer] : recvData1.m_serverObj.m_serverSocket.BeginReceiveFrom() : failed, exp : " +
                     e.Message);
-                System.Diagnostics.Process.GetCurrentProcess().Kill();
+                // A server stopped (or stopped and started again) meanwhile just ends this receive
+                // loop here.
+                if (serverSocket != null && serverSocket == recvData.m_serverObj.m_serverSocket)
+                {
+                    System.Diagnostics.Process.GetCurrentProcess().Kill();
+                }
             }
         }
         /// <summary>
@@ -331,7 +345,9 @@ namespace PureNetSer
             {
                 length = sendData.m_serverObj.m_serverSocket.EndSendTo(result);
             }
-            catch (SocketException e)//20200426追加错误处理
+            // A send that completes after stopServer finds the socket closed or cleared; that is
+            // caught here too.
+            catch (Exception e)//20200426追加错误处理
             {
                 ConsoleLog.LogWarning("m_serverSocket.EndSendTo()-failed : " + e.ToString());
                 sendData.m_serverObj.closeEndPoint(sendData.m_endPoint, e.ToString());

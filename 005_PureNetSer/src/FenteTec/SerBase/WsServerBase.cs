@@ -147,6 +147,11 @@ namespace FenteTec.SerBase
                         ConsoleLog.Log("<" + socket.ConnectionInfo.ClientIpAndPort + "> Close!");
                         string ip_port = socket.ConnectionInfo.ClientIpAndPort;
 
+                        // A later connection that took over this address keeps its entry.
+                        if (m_clientDict.ContainsKey(ip_port) && m_clientDict[ip_port] != socket)
+                        {
+                            return;
+                        }
                         if (m_clientDict.ContainsKey(ip_port))
                         {
                             m_clientDict.Remove(ip_port);
@@ -166,6 +171,10 @@ namespace FenteTec.SerBase
                     {
                         ConsoleLog.Log("<" + socket.ConnectionInfo.ClientIpAndPort + "> Error Close!");
                         string ip_port = socket.ConnectionInfo.ClientIpAndPort;
+                        if (m_clientDict.ContainsKey(ip_port) && m_clientDict[ip_port] != socket)
+                        {
+                            return;
+                        }
                         if (m_clientDict.ContainsKey(ip_port))
                         {
                             m_clientDict.Remove(socket.ConnectionInfo.ClientIpAndPort);
@@ -253,7 +262,7 @@ namespace FenteTec.SerBase
         /// </summary>
         public void broadcastMsg(string msg , dlgConditionFunc conditionFunc)
         {
-            if(msg.Length > m_maxMsgSize)
+            if(System.Text.Encoding.UTF8.GetByteCount(msg) > m_maxMsgSize)
             {
                 ConsoleLog.LogWarning("WsServerBase.sendMsg() : msg.Length > m_maxMsgSize");
                 return;
