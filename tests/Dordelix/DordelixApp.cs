@@ -28,7 +28,7 @@ namespace Dordelix.Tests.DordelixProgram
         {
             m_appDir = Path.Combine(m_home, "app");
             Directory.CreateDirectory(m_appDir);
-            foreach (string f in Directory.GetFiles(BuiltDir("002_Dordelix")))
+            foreach (string f in Directory.GetFiles(BuiltDir("Dordelix")))
                 File.Copy(f, Path.Combine(m_appDir, Path.GetFileName(f)));
             string cfg = Path.Combine(m_appDir, "Dordelix.exe.config");
             File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), "key=\"goserDomainName\" value=\"[^\"]*\"", "key=\"goserDomainName\" value=\"" + goserDomainName + "\""));

@@ -19,7 +19,7 @@ namespace Dordelix.Tests.Setup
         /// <summary>Runs DordelixSetup.exe as the README starts it, with its own Mono registry folder.</summary>
         private static Process StartLauncher(string registryDir)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DordelixApp.BuiltDir("003_SetupLaunchns"), "DordelixSetup.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DordelixApp.BuiltDir("SetupLaunch_ns"), "DordelixSetup.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryDir;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(psi);
@@ -112,7 +112,7 @@ namespace Dordelix.Tests.Setup
         public void InstallerClassLogsItsStepsCreatesTheTempFolderAndStopsAtTheFirewall()
         {
             string home = Wait.TempDir();
-            string setupDir = DordelixApp.BuiltDir("004_DordelixSetupCtrl");
+            string setupDir = DordelixApp.BuiltDir("DordelixSetupCtrl");
 
             // in Mono's installutil: the constructor and OnBeforeInstall run; it hands no Context, so Install stops there
             var psi = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe DordelixSetupCtrl.dll") { WorkingDirectory = setupDir, UseShellExecute = false, RedirectStandardOutput = true };
