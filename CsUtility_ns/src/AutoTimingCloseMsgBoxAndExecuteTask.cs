@@ -27,7 +27,7 @@ namespace CsUtility_ns
             // The flag is cleared at once and set only if a window was found and sent WM_CLOSE, so
             // the caller can poll it after the delay.
             sm_isWaitAtTime = false;
-            Thread t1 = new Thread(delegate ()
+            Thread thread = new Thread(delegate ()
             {
                 Thread.Sleep(waitMs);
                 System.IntPtr ptr = FindWindow(null, windowName);
@@ -40,7 +40,7 @@ namespace CsUtility_ns
                 }
                 return;
             });
-            t1.Start();
+            thread.Start();
         }
     }
 }

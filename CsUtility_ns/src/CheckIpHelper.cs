@@ -57,8 +57,8 @@ namespace CsUtility_ns
                 if (FileIo.LoadFileToBs(m_localSaveFn, ref orgbs))
                 {
                     // The saved file holds InternalEncode_v2 output of UTF-8 JSON.
-                    byte[] encodebs = ShBase64.InternalDecode_v2(orgbs);
-                    string orgJsonStr = Encoding.UTF8.GetString(encodebs);
+                    byte[] decodebs = ShBase64.InternalDecode_v2(orgbs);
+                    string orgJsonStr = Encoding.UTF8.GetString(decodebs);
                     try
                     {
                         MainIpList_St res = LitJson.JsonMapper.ToObject<MainIpList_St>(orgJsonStr);
@@ -103,8 +103,8 @@ namespace CsUtility_ns
                     hhr = HttpHelper.SyncHttpRequest("GET", m_warrior_monk_url, null, "", 5000);
                     if (hhr.m_isReqOk)
                     {
-                        byte[] encodebs = ShBase64.InternalDecode_v2(hhr.m_resBs);
-                        string orgJsonStr = Encoding.UTF8.GetString(encodebs);
+                        byte[] decodebs = ShBase64.InternalDecode_v2(hhr.m_resBs);
+                        string orgJsonStr = Encoding.UTF8.GetString(decodebs);
                         try
                         {
                             MainIpList_St res = LitJson.JsonMapper.ToObject<MainIpList_St>(orgJsonStr);
@@ -147,11 +147,11 @@ namespace CsUtility_ns
                 MainIpList_St org = new MainIpList_St();
                 org.m_mainIpList = m_defaultMainIpList;
                 org.m_genDateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                string method_rsp;
+                string jsonStr;
                 try
                 {
-                    method_rsp = LitJson.JsonMapper.ToJson(org);
-                    byte[] newbs = ShBase64.InternalEncode_v2(Encoding.UTF8.GetBytes(method_rsp));
+                    jsonStr = LitJson.JsonMapper.ToJson(org);
+                    byte[] newbs = ShBase64.InternalEncode_v2(Encoding.UTF8.GetBytes(jsonStr));
                     if (FileIo.FileIsExist(m_localSaveFn))
                     {
                         FileIo.DeleteFile(m_localSaveFn);
@@ -182,17 +182,17 @@ namespace CsUtility_ns
             }
             List<string> ipList_org = new List<string>(ipList);
             Random rd = new Random();
-            List<string> ipList_rdc = new List<string>();
+            List<string> ipList_shuffled = new List<string>();
             // This is an unbiased shuffle: pick a random remaining item, move it, and repeat.
             while (ipList_org.Count > 0)
             {
-                int rd_od = rd.Next(0, ipList_org.Count);
-                ipList_rdc.Add(ipList_org[rd_od]);
-                ipList_org.RemoveAt(rd_od);
+                int rd_index = rd.Next(0, ipList_org.Count);
+                ipList_shuffled.Add(ipList_org[rd_index]);
+                ipList_org.RemoveAt(rd_index);
             }
-            bool isChecl = false;
+            bool isChecked = false;
             string checkIpSucc = "";
-            foreach (string ip in ipList_rdc)
+            foreach (string ip in ipList_shuffled)
             {
                 CheckIpHelper_httpReq.WarriorMonkCheckReq req = new CheckIpHelper_httpReq.WarriorMonkCheckReq();
                 req.m_checkGreeting = "GREETING_PLACEHOLDER_WarriorMonk";
@@ -203,7 +203,7 @@ namespace CsUtility_ns
                     hhr = HttpHelper.SyncHttpRequest("POST", "https://" + ip + ":442" + "/dordelix_warriorMonkCheck", null, requestBody, 3000);
                     if (hhr.m_isReqOk)
                     {
-                        isChecl = true;
+                        isChecked = true;
                         checkIpSucc = ip;
                         try
                         {
@@ -222,7 +222,7 @@ namespace CsUtility_ns
                     }
                     System.Threading.Thread.Sleep(100);
                 }
-                if (isChecl)
+                if (isChecked)
                 {
                     break;
                 }

@@ -112,7 +112,7 @@ namespace CsUtility_ns
                 {
                     sm_logFileDirAndFileName = logFileDirAndFileName;
                     DateTime localcreateDt = DateTime.Now.ToLocalTime();
-                    m_lastDateStr = localcreateDt.ToString("yyyy-MM-dd");
+                    sm_lastDateStr = localcreateDt.ToString("yyyy-MM-dd");
                     sm_keepDayCount = logDayCount;
                     sm_fileWriter = new StreamWriter(new FileStream(sm_logFileDirAndFileName + "_" + localcreateDt.ToString("yyyy-MM-dd") + ".log", FileMode.Append, FileAccess.Write, FileShare.Read), Encoding.UTF8);
                 }
@@ -138,7 +138,7 @@ namespace CsUtility_ns
 
         static StreamWriter sm_fileWriter = null;
         static string sm_logFileDirAndFileName = "";
-        static string m_lastDateStr = "";
+        static string sm_lastDateStr = "";
         static UInt32 sm_keepDayCount = 10;
         static TaskSet sm_taskSet_toLocalFile = new TaskSet();
         static TaskSet sm_taskSet_toServer = new TaskSet();
@@ -237,13 +237,13 @@ namespace CsUtility_ns
             sm_fileWriter.Flush();
             DateTime localcreateDt = DateTime.Now.ToLocalTime();
             string newdatestr = localcreateDt.ToString("yyyy-MM-dd");
-            if (m_lastDateStr != newdatestr)
+            if (sm_lastDateStr != newdatestr)
             {
                 // Rolling over reopens the file under the new date and then removes old files.
                 // SetLogFile has already set the date, so the assignment below repeats it.
                 CloseLogFile();
                 SetLogFile(sm_logFileDirAndFileName, sm_keepDayCount);
-                m_lastDateStr = newdatestr;
+                sm_lastDateStr = newdatestr;
                 deleteOverTimeLogFile();
             }
         }

@@ -68,7 +68,6 @@ namespace CsUtility_ns {
                 // An empty result means the companion component is not present.
                 if ((NetDrvMng.att_lastRes as string) == "") {
                     NetDrvMng.InstallConnectifyCmp(connectifyCmpFilePath);
-                    string strinstall_result = NetDrvMng.att_lastRes as string;
                     System.Threading.Thread.Sleep(cm_stepSleepMs);
                     NetDrvMng.GetConnectifyInfo();
                     // Still empty after installing means the install did not take, so the restart
@@ -207,8 +206,8 @@ namespace CsUtility_ns {
                 System.Threading.Thread.Sleep(cm_stepSleepMs);
             }
             NetDrvMng.GetWinOsVersionDesc();
-            string winOsVerionDesc = NetDrvMng.att_lastRes as string;
-            ConsoleLog.Log("GetWinOsVerionDesc() result: [" + winOsVerionDesc + "]");//[Microsoft Windows [版本 10.0.22000.160]]
+            string winOsVersionDesc = NetDrvMng.att_lastRes as string;
+            ConsoleLog.Log("GetWinOsVerionDesc() result: [" + winOsVersionDesc + "]");//[Microsoft Windows [版本 10.0.22000.160]]
             System.Threading.Thread.Sleep(cm_stepSleepMs);
 
             string windowVersionNumberStr = "";
@@ -216,21 +215,21 @@ namespace CsUtility_ns {
             //case 2--- "Microsoft Windows [版本 10.0.17763.2237] (c) 2018 Microsoft Corporation. All rights reserved."
             //case 3--- "Microsoft(R) Windows(R) Server Technical Preview 4"
             //case 4--- "Microsoft Windows Server 2016 Datacenter Version 10.0.14393.3686"
-            if (!string.IsNullOrEmpty(winOsVerionDesc)) {
-                char[] chars_FF = new char[] { ' ' };
+            if (!string.IsNullOrEmpty(winOsVersionDesc)) {
+                char[] sep = new char[] { ' ' };
                 // Tokens are matched whole, so "10.0.14393.3686" matches nothing, and the last
                 // matching token wins. A bracketed version such as "10.0.22000.160]" (case 1, 2)
                 // counts as its major number, "10". Example: "Microsoft Windows Server 2016
                 // Datacenter Version 10.0.14393.3686" gives "2016"; "Microsoft(R) Windows(R) Server
                 // Technical Preview 4" gives "".
-                string[] segs_FF = winOsVerionDesc.Split(chars_FF);
-                for (int i = 0; i < segs_FF.Length; i++) {
-                    if (segs_FF[i].EndsWith("]")) {
-                        segs_FF[i] = segs_FF[i].Split('.')[0];
+                string[] segs = winOsVersionDesc.Split(sep);
+                for (int i = 0; i < segs.Length; i++) {
+                    if (segs[i].EndsWith("]")) {
+                        segs[i] = segs[i].Split('.')[0];
                     }
                 }
-                if(segs_FF!=null && segs_FF.Length > 0) {
-                    foreach(var item in segs_FF) {
+                if(segs!=null && segs.Length > 0) {
+                    foreach(var item in segs) {
                         if (item == "8" || item == "08") {
                             windowVersionNumberStr = "8";
                         }
@@ -316,10 +315,10 @@ namespace CsUtility_ns {
         private static void CallbackThreadMethod() {
             while (sm_isContinueThread) {
                 sm_Timer.captureTime();
-                float timeMs = (float)sm_Timer.getIntervalTime();
+                float dt = (float)sm_Timer.getIntervalTime();
                 // The accumulator restarts at zero after each flush, so a flush follows once the
-                // summed intervals exceed 10, in whatever units getIntervalTime returns.
-                sm_accumTimeForMaintain += timeMs;
+                // summed intervals exceed 10 seconds.
+                sm_accumTimeForMaintain += dt;
                 if (sm_accumTimeForMaintain > 10) {
                     sm_accumTimeForMaintain = 0;
                     RuntimeMaintainCmp();

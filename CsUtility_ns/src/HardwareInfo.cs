@@ -18,8 +18,8 @@ namespace CsUtility_ns
 			// If a query fails, its part is an empty string, so an id still comes back but differs
 			// from the full one. The parts are joined without a separator before hashing.
 			string cpu_id = GetCpuId();
-			string bisSn = GetBIOSSerialNumber();
-			string final = cpu_id + bisSn;
+			string biosSn = GetBIOSSerialNumber();
+			string final = cpu_id + biosSn;
 			return ShBase64.GetMD5_str( System.Text.Encoding.UTF8.GetBytes( final ) );
 		}
 		//---------------------------------------------------------------

@@ -42,12 +42,12 @@ namespace CsUtility_ns
                     {
                         long DownloadTotal = 0;
                         byte[] bArr = new byte[1024];
-                        int curTime = srm.Read(bArr, 0, bArr.Length);
-                        while (curTime > 0)
+                        int readLen = srm.Read(bArr, 0, bArr.Length);
+                        while (readLen > 0)
                         {
-                            stm.Write(bArr, 0, curTime);
-                            curTime = srm.Read(bArr, 0, bArr.Length);
-                            DownloadTotal += curTime;
+                            stm.Write(bArr, 0, readLen);
+                            readLen = srm.Read(bArr, 0, bArr.Length);
+                            DownloadTotal += readLen;
                             // Clamps the reported count so it never exceeds the declared length.
                             if (DownloadTotal >= totalLength)
                             {

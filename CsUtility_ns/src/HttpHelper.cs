@@ -39,9 +39,9 @@ namespace CsUtility_ns
         /// <param name="url">访问的地址</param>
         /// <param name="addHeaderDict">附加的请求头</param>
         /// <param name="bodys">请求体</param>
-        /// <param name="timeoutSec">超时</param>
+        /// <param name="timeoutMs">超时</param>
         /// <returns>请求后服务器返回的值</returns>
-        public static HttpHelperRes SyncHttpRequest(string method, string url, Dictionary<string, string> addHeaderDict, string bodys, int timeoutSec = 10000)
+        public static HttpHelperRes SyncHttpRequest(string method, string url, Dictionary<string, string> addHeaderDict, string bodys, int timeoutMs = 10000)
         {
             ConsoleLog.Log("http start ------------------------------------------------------------");
             ConsoleLog.Log("url: " + url);
@@ -65,9 +65,7 @@ namespace CsUtility_ns
             // captures the remote address and port.
             httpWebRequest.ServicePoint.BindIPEndPointDelegate = new BindIPEndPoint(BindIPEndPointDlg);
             httpWebRequest.Method = method;
-            // HttpWebRequest.Timeout is in milliseconds, so the default of 10000 means ten
-            // seconds.
-            httpWebRequest.Timeout = timeoutSec;
+            httpWebRequest.Timeout = timeoutMs;
 
             if (addHeaderDict != null)
             {
@@ -133,7 +131,7 @@ namespace CsUtility_ns
             {
                 res.m_serverIp = sm_lastBindServerRemoteIpAddr;
                 res.m_serverPort = sm_lastBindServerRemotePort;
-                Stream streamReader = httpWebResponse.GetResponseStream();
+                Stream responseStream = httpWebResponse.GetResponseStream();
                 //读取服务器返回信息
                 byte[] bys = new byte[1024];
                 // Chunks of up to 1024 bytes are copied and then joined, because the total length
@@ -144,7 +142,7 @@ namespace CsUtility_ns
                 int totalLen = 0;
                 while (true)
                 {
-                    thisreadLen = streamReader.Read(bys, 0, bys.Length);
+                    thisreadLen = responseStream.Read(bys, 0, bys.Length);
                     if (thisreadLen <= 0)
                     {
                         break;
@@ -155,14 +153,14 @@ namespace CsUtility_ns
                     totalLen += thisreadLen;
                 }
                 byte[] resBs = new byte[totalLen];
-                int address = 0;
+                int offset = 0;
                 foreach (byte[] item in ls_bufBys)
                 {
-                    Array.Copy(item, 0, resBs, address, item.Length);
-                    address += item.Length;
+                    Array.Copy(item, 0, resBs, offset, item.Length);
+                    offset += item.Length;
                 }
                 res.m_resBs = resBs;
-                streamReader.Close();
+                responseStream.Close();
                 httpWebResponse.Close();
 
                 // Only 200 counts as success. Other statuses that reach here, such as 204, put the

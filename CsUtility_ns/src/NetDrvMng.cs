@@ -55,7 +55,7 @@ namespace CsUtility_ns
             // Checksum states are compared as strings. Any of RxTxEnabled, RxEnabled or TxEnabled
             // triggers a disable for that protocol, while already disabled adapters are left
             // untouched.
-            string v_cmd = string.Empty + "$adpter_checksum_list = Get-NetAdapterChecksumOffload -Name *                                                                      \n" +
+            string v_cmd = "$adpter_checksum_list = Get-NetAdapterChecksumOffload -Name *                                                                      \n" +
                                           "foreach($ap in $adpter_checksum_list)                                                                                              \n" +
                                           "{                                                                                                                                  \n" +
                                           "    #IPV4                                                                                                                          \n" +
@@ -178,8 +178,6 @@ namespace CsUtility_ns
                 return;
             }
 
-            Collection<PSObject> ret_obj = (Collection<PSObject>)output_obj;
-
             // Reports success once the script runs, even if individual cmdlets wrote errors.
             // Whether PsCmdRun treats those errors as failure is decided there.
             NetDrvMng.att_lastRes = "execute ps for [AllIncConfigSet] -- successed";
@@ -202,15 +200,13 @@ namespace CsUtility_ns
                 return;
             }
 
-            Collection<PSObject> ret_obj = (Collection<PSObject>)output_obj;
-
             ConsoleLog.Log("execute ps for [FlushDnsCache] -- successed");
         }
 
         public static void GetDordelixCmpVersion()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netcfg /s n\n";
+            string v_cmd = "netcfg /s n\n";
             PsCmdRun.ExecutePsCmd(v_cmd, GetDordelixCmpVersion_PsCallback, "get dordelix cmp version");
         }
 
@@ -267,7 +263,7 @@ namespace CsUtility_ns
         public static void GetConnectifyInfo()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netcfg /s n\n";
+            string v_cmd = "netcfg /s n\n";
             PsCmdRun.ExecutePsCmd(v_cmd, GetConnectifyInfo_PsCallback, "get connectify cmp info");
         }
 
@@ -309,8 +305,8 @@ namespace CsUtility_ns
         {
             NetDrvMng.att_lastRes = null;
             int cmp_cnt = 0;
-            global::Rapr.Utils.DismUtil DismUtilObj = new global::Rapr.Utils.DismUtil();
-            foreach (global::Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
+            Rapr.Utils.DismUtil DismUtilObj = new Rapr.Utils.DismUtil();
+            foreach (Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
             {
                 if (DriverStoreObj.DriverInfName == "yhxcmp.inf")
                 {
@@ -330,8 +326,8 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             bool isDriverRemove = false;
             bool isAnyRemoveFail = false;
-            global::Rapr.Utils.DismUtil DismUtilObj = new global::Rapr.Utils.DismUtil();
-            foreach (global::Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
+            Rapr.Utils.DismUtil DismUtilObj = new Rapr.Utils.DismUtil();
+            foreach (Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
             {
                 if (DriverStoreObj.DriverInfName == "yhxcmp.inf")
                 {
@@ -361,8 +357,8 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             bool isDriverRemove = false;
             bool isAnyRemoveFail = false;
-            global::Rapr.Utils.DismUtil DismUtilObj = new global::Rapr.Utils.DismUtil();
-            foreach (global::Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
+            Rapr.Utils.DismUtil DismUtilObj = new Rapr.Utils.DismUtil();
+            foreach (Rapr.Utils.DriverStoreEntry DriverStoreObj in DismUtilObj.EnumeratePackages())
             {
                 if (DriverStoreObj.DriverInfName == "cnnctfy4_lwf.inf")
                 {
@@ -388,7 +384,7 @@ namespace CsUtility_ns
             // The xxx placeholder is swapped for the quoted INF path. The path goes through
             // EscapePsSingleQuoted first, so quotes inside it cannot end the PowerShell literal.
             // For example, C:\a'b becomes 'C:\a''b'.
-            string v_cmd = string.Empty + "netcfg /l xxx /c s /i nt_cnnctfy4\n";
+            string v_cmd = "netcfg /l xxx /c s /i nt_cnnctfy4\n";
             v_cmd = v_cmd.Replace("xxx", "'" + EscapePsSingleQuoted(cmpPath) + "'");
             PsCmdRun.ExecutePsCmd(v_cmd, InstallConnectifyCmp_PsCallback, "install connectify cmp");
         }
@@ -432,7 +428,7 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             // Same placeholder substitution as the connectify install, with component id
             // MS_mugencmp.
-            string v_cmd = string.Empty + "netcfg /l xxx /c s /i MS_mugencmp\n";
+            string v_cmd = "netcfg /l xxx /c s /i MS_mugencmp\n";
             v_cmd = v_cmd.Replace("xxx", "'" + EscapePsSingleQuoted(cmpPath) + "'");
             PsCmdRun.ExecutePsCmd(v_cmd, InstallDordelixCmp_PsCallback, "install dordelix cmp");
         }
@@ -471,7 +467,7 @@ namespace CsUtility_ns
         public static void UninstallConnectifyCmp()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netcfg /u nt_cnnctfy4\n";
+            string v_cmd = "netcfg /u nt_cnnctfy4\n";
             PsCmdRun.ExecutePsCmd(v_cmd, UninstallConnectifyCmp_PsCallback, "uninstall connectify cmp");
         }
 
@@ -505,7 +501,7 @@ namespace CsUtility_ns
         public static void UninstallDordelixCmp()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netcfg /u MS_mugencmp\n";
+            string v_cmd = "netcfg /u MS_mugencmp\n";
             PsCmdRun.ExecutePsCmd(v_cmd, UninstallDordelixCmp_PsCallback, "uninstall dordelix cmp");
         }
 
@@ -628,7 +624,7 @@ namespace CsUtility_ns
         public static void RestartOs()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "Restart-Computer\n";
+            string v_cmd = "Restart-Computer\n";
             PsCmdRun.ExecutePsCmd(v_cmd, RestartOs_PsCallback, "Restart-Computer");
         }
 
@@ -662,7 +658,7 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             // Prints '64' or '32' from Environment.Is64BitOperatingSystem. This is the OS bitness,
             // not the bitness of the host process.
-            string v_cmd = string.Empty + "if ([Environment]::Is64BitOperatingSystem)\n" +
+            string v_cmd = "if ([Environment]::Is64BitOperatingSystem)\n" +
                                           "{              \n" +
                                           "    '64'       \n" +
                                           "}              \n" +
@@ -704,11 +700,11 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             // Returns the WMI OS caption string. GetWinOsVersionNumber extracts a short version
             // from it.
-            string v_cmd = string.Empty + "(Get-WmiObject -class Win32_OperatingSystem).Caption\n";
-            PsCmdRun.ExecutePsCmd(v_cmd, GetWinOsVerionDesc_PsCallback, "get winos version desc");
+            string v_cmd = "(Get-WmiObject -class Win32_OperatingSystem).Caption\n";
+            PsCmdRun.ExecutePsCmd(v_cmd, GetWinOsVersionDesc_PsCallback, "get winos version desc");
         }
 
-        private static void GetWinOsVerionDesc_PsCallback(bool isSuccess, object input_obj, object output_obj, string errstr)
+        private static void GetWinOsVersionDesc_PsCallback(bool isSuccess, object input_obj, object output_obj, string errstr)
         {
             if (false == isSuccess)
             {
@@ -738,15 +734,15 @@ namespace CsUtility_ns
         public static void GetWinOsVersionInfo()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "[System.Environment]::OSVersion.Version\n";
-            PsCmdRun.ExecutePsCmd(v_cmd, GetWinOsVerionInfo_PsCallback, "get winos version info");
+            string v_cmd = "[System.Environment]::OSVersion.Version\n";
+            PsCmdRun.ExecutePsCmd(v_cmd, GetWinOsVersionInfo_PsCallback, "get winos version info");
         }
 
         /// <summary>
         /// The returned Version object is not read, so on success att_lastRes is always just
         /// "success".
         /// </summary>
-        private static void GetWinOsVerionInfo_PsCallback(bool isSuccess, object input_obj, object output_obj, string errstr)
+        private static void GetWinOsVersionInfo_PsCallback(bool isSuccess, object input_obj, object output_obj, string errstr)
         {
             if (false == isSuccess)
             {
@@ -754,10 +750,6 @@ namespace CsUtility_ns
                 return;
             }
 
-            Collection<PSObject> ret_obj = (Collection<PSObject>)output_obj;
-            foreach (PSObject obj in ret_obj)
-            {
-            }
             NetDrvMng.att_lastRes = "success";
         }
 
@@ -832,7 +824,7 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             // Sets the internet TCP template's congestion provider to CTCP with netsh. Only script
             // failure is reported; netsh's own messages are ignored.
-            string v_cmd = string.Empty + "netsh int tcp set supplemental template=internet congestionprovider=ctcp\n";
+            string v_cmd = "netsh int tcp set supplemental template=internet congestionprovider=ctcp\n";
             PsCmdRun.ExecutePsCmd(v_cmd, OptimalWorkStationOsTcpSettings_PsCallback, "optimal workstation os tcp settings");
         }
 
@@ -849,7 +841,7 @@ namespace CsUtility_ns
         public static void IsHaveWifiNet()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netsh wlan show interface\n";
+            string v_cmd = "netsh wlan show interface\n";
             PsCmdRun.ExecutePsCmd(v_cmd, IsHaveWifiNet_PsCallback, "is have wifi net");
         }
 
@@ -893,7 +885,7 @@ namespace CsUtility_ns
         public static void IsSupportHostedNetwork()
         {
             NetDrvMng.att_lastRes = null;
-            string v_cmd = string.Empty + "netsh wlan show drivers\n";
+            string v_cmd = "netsh wlan show drivers\n";
             PsCmdRun.ExecutePsCmd(v_cmd, IsSupportHostedNetwork_PsCallback, "is support hosted network");
         }
 
@@ -1017,7 +1009,7 @@ namespace CsUtility_ns
             NetDrvMng.att_lastRes = null;
             // Loading System.Runtime.WindowsRuntime must come first, because the AsTask lookup
             // below reflects on a type from that assembly.
-            string v_cmd = string.Empty + "Add-Type -AssemblyName System.Runtime.WindowsRuntime\n" +
+            string v_cmd = "Add-Type -AssemblyName System.Runtime.WindowsRuntime\n" +
                            "$asTaskGeneric = ([System.WindowsRuntimeSystemExtensions].GetMethods() | ? { $_.Name -eq 'AsTask' -and $_.GetParameters().Count -eq 1 -and $_.GetParameters()[0].ParameterType.Name -eq 'IAsyncOperation`1' })[0]\n" +
                            "Function Await($WinRtTask, $ResultType)\n" +
                            "{\n" +
@@ -1124,7 +1116,7 @@ namespace CsUtility_ns
             // Prints 'open' when TetheringOperationalState equals 1, otherwise 'close'. The
             // callback keeps the last non-empty line, so the stored value is one of those two
             // words or an error string.
-            string v_cmd = string.Empty + "Add-Type -AssemblyName System.Runtime.WindowsRuntime\n" +
+            string v_cmd = "Add-Type -AssemblyName System.Runtime.WindowsRuntime\n" +
                 "$asTaskGeneric = ([System.WindowsRuntimeSystemExtensions].GetMethods() | ? { $_.Name -eq 'AsTask' -and $_.GetParameters().Count -eq 1 -and $_.GetParameters()[0].ParameterType.Name -eq 'IAsyncOperation`1' })[0]\n" +
                 "Function Await($WinRtTask, $ResultType)\n" +
                 "{\n" +

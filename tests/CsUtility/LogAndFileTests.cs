@@ -30,7 +30,7 @@ namespace Dordelix.Tests.CsUtility
                 Assert.DoesNotContain("plain line", server.m_lastBody);
 
                 // a day change reopens the file and removes files older than the kept days
-                typeof(ConsoleLog).GetField("m_lastDateStr", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "2001-01-02");
+                typeof(ConsoleLog).GetField("sm_lastDateStr", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "2001-01-02");
                 ConsoleLog.Log("after rollover");
                 ConsoleLog.UpdateLogToLogFile();
                 Assert.False(File.Exists(oldFile));
