@@ -121,7 +121,7 @@ namespace Dordelix
             this.m_thread = new Thread(CallbackThreadMethod);
             this.m_thread.Name = "DordelixInitTextName_form_thread";
             this.m_thread.IsBackground = true;
-            this.m_thread.Start((object)this);
+            this.m_thread.Start(this);
         }
 
         static private void CallbackThreadMethod(object param)
@@ -198,11 +198,11 @@ namespace Dordelix
                 {
 
                     // 设置窗体中Label显示的内容
-                    string strtemp = getFormTitleText();
-                    setFormTitleText(strtemp + ".");
+                    string titleText = getFormTitleText();
+                    setFormTitleText(titleText + ".");
 
-                    string strtemp2 = GetWaitLab();
-                    SetWaitLab(strtemp2 + ".");
+                    string waitLabText = GetWaitLab();
+                    SetWaitLab(waitLabText + ".");
 
 
                     this.m_pointCount++;

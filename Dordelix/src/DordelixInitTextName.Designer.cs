@@ -62,9 +62,9 @@ namespace Dordelix
             this.Name = "DordelixInitTextName";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Dordelix 初始化";
-            this.Closed += new System.EventHandler(this.DordelixSetupRuntime_Closed);
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.DordelixSetupRuntime_FormClosing);
-            this.Load += new System.EventHandler(this.DordelixSetupRuntime_Load);
+            this.Closed += new System.EventHandler(this.DordelixInitTextName_Closed);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.DordelixInitTextName_FormClosing);
+            this.Load += new System.EventHandler(this.DordelixInitTextName_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -80,10 +80,10 @@ namespace Dordelix
                     }
                 }
                 //Invoke方法跨线程处理
-                SetTextCallback ddd = new SetTextCallback(setWaitLabText);
+                SetTextCallback d = new SetTextCallback(setWaitLabText);
                 // On the UI thread InvokeRequired is false, so the re-entered call takes the else
                 // branch.
-                WiatLab.Invoke(ddd, new object[] { text });
+                WiatLab.Invoke(d, new object[] { text });
             }
             else
             {
@@ -109,8 +109,8 @@ namespace Dordelix
                     }
                 }
                 //Invoke方法跨线程处理
-                GetTextCallback ddd = new GetTextCallback(getWaitLabText);
-                text = (string)WiatLab.Invoke(ddd, null);
+                GetTextCallback d = new GetTextCallback(getWaitLabText);
+                text = (string)WiatLab.Invoke(d, null);
             }
             else
             {
@@ -120,7 +120,7 @@ namespace Dordelix
         }
 
         //form加载事件
-        private void DordelixSetupRuntime_Load(object sender, EventArgs e)
+        private void DordelixInitTextName_Load(object sender, EventArgs e)
         {
             StartThread();
             // Set after the thread starts, so the first updates may add time without touching the
@@ -129,7 +129,7 @@ namespace Dordelix
         }
 
         //form关闭事件
-        private void DordelixSetupRuntime_Closed(object sender, EventArgs e)
+        private void DordelixInitTextName_Closed(object sender, EventArgs e)
         {
             m_isWaitLabAnimation = false;
             StopThread();
@@ -166,7 +166,7 @@ namespace Dordelix
 
         }
         //窗体关闭事件
-        private void DordelixSetupRuntime_FormClosing(object sender, FormClosingEventArgs e)
+        private void DordelixInitTextName_FormClosing(object sender, FormClosingEventArgs e)
         {
             //关闭取消并讲窗口隐藏起来
             this.Hide();

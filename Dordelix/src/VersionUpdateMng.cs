@@ -372,9 +372,7 @@ namespace Dordelix
                 offset += readedInfoBlock.Length;
             }
             readedInfoBytes = ShBase64.InternalDecode(readedInfoBytes);
-            byte[] readedInfoBytes_Original = new byte[readLen_all];
-            Array.Copy(readedInfoBytes, 0, readedInfoBytes_Original, 0, readLen_all);
-            string versionFileJsonStr = Encoding.UTF8.GetString(readedInfoBytes_Original);
+            string versionFileJsonStr = Encoding.UTF8.GetString(readedInfoBytes);
             ConsoleLog.Log("[check version file] http response body : " + versionFileJsonStr);
 
             st.Close();
@@ -541,7 +539,6 @@ namespace Dordelix
         {
             m_retryCheckAndUpdateCount = 0;
 
-            VersionDownloadInfo_st verInfo = param as VersionDownloadInfo_st;
             string goport = Program.sm_goserDomainName;
 
             HttpFileDownload.DownloadFile("http://" + goport + "/Package.zip", Program.sm_dordelixPackageDir + "\\Package.zip", DownloadProgress);
@@ -681,17 +678,13 @@ namespace Dordelix
             ProcessMng.ShutdownExistProcess("DordelixKeeper", false);
             Thread.Sleep(200);
 
-            VersionDownloadInfo_st verInfo = param as VersionDownloadInfo_st;
-
-            bool isLaunchDordelixKeeperShowConsoleWin = false;
-            isLaunchDordelixKeeperShowConsoleWin = !Program.sm_isDisplayDordelixKeeperConsoleWin;
+            bool isHideWindow = !Program.sm_isDisplayDordelixKeeperConsoleWin;
             var mgppath = Program.sm_dordelixPackageDir + "\\DordelixKeeper.exe";
 
             FwRuleMng.AllowAppUseFirewall(mgppath);
             Thread.Sleep(200);
 
-            string mgkLaunchParam = "";
-            bool isWriteLocalNetInfo = false;
+            bool isReadLocalNetInfo = false;
             string localConfigFilePath = Program.sm_dordelixTempDir + "\\localnet_info";
             if (FileIo.FileIsExist(localConfigFilePath) == true)
             {
@@ -703,15 +696,15 @@ namespace Dordelix
                     try
                     {
                         localNetInfo = JsonMapper.ToObject<LocalNetInfo_st>(jsonStr);
-                        isWriteLocalNetInfo = true;
+                        isReadLocalNetInfo = true;
                     }
                     catch (Exception exp)
                     {
-                        isWriteLocalNetInfo = false;
+                        isReadLocalNetInfo = false;
                     }
                 }
             }
-            if (isWriteLocalNetInfo == false)
+            if (isReadLocalNetInfo == false)
             {
                 var param01 = new DordelixFormMessageBoxAttrib();
                 param01.m_titleStr = "Dordelix--提示:";
@@ -720,9 +713,9 @@ namespace Dordelix
                 return;
             }
 
-            mgkLaunchParam = "-main_ip" + " " + Program.sm_goserDomainName;
+            string mgkLaunchParam = "-main_ip " + Program.sm_goserDomainName;
      
-            if (ProcessMng.StartProcess(mgppath, true, isLaunchDordelixKeeperShowConsoleWin, mgkLaunchParam) == false)
+            if (ProcessMng.StartProcess(mgppath, true, isHideWindow, mgkLaunchParam) == false)
             {
                 var param01 = new DordelixFormMessageBoxAttrib();
                 param01.m_titleStr = "Dordelix--提示:";
@@ -742,14 +735,12 @@ namespace Dordelix
             {
                 ConsoleLog.LogWarning("---- DordelixKeeper Restart It Was Some Problem To Exp Shutdown ----");
 
-                bool isLaunchDordelixKeeperShowConsoleWin = false;
-                isLaunchDordelixKeeperShowConsoleWin = !Program.sm_isDisplayDordelixKeeperConsoleWin;
+                bool isHideWindow = !Program.sm_isDisplayDordelixKeeperConsoleWin;
 
                 var mgppath = Program.sm_dordelixPackageDir + "\\DordelixKeeper.exe";
-                string mgkLaunchParam = "";
-                mgkLaunchParam = "-main_ip " + Program.sm_goserDomainName;
+                string mgkLaunchParam = "-main_ip " + Program.sm_goserDomainName;
 
-                if (ProcessMng.StartProcess(mgppath, true, isLaunchDordelixKeeperShowConsoleWin, mgkLaunchParam) == false)
+                if (ProcessMng.StartProcess(mgppath, true, isHideWindow, mgkLaunchParam) == false)
                 {
                     var param = new DordelixFormMessageBoxAttrib();
                     param.m_titleStr = "Dordelix--提示:";

@@ -46,21 +46,19 @@ namespace Dordelix_ns
 			Program.sm_fixedSerListenPort = ClientNetBase.GetAvaliablePort(ran, 20000, 40000);
 
 
-			//[KP_FSERS] start FixedSer
+			// start FixedSer
 			FixedSer fixedSer = new FixedSer("ws://127.0.0.1:" 
 				+ Program.sm_fixedSerListenPort.ToString(), "CHANGE_ME_SECRET", "", "");
 			fixedSer.startSer();
 			System.Threading.Thread.Sleep(100);
-			//[KP_FSERE] start FixedSer
 
-			//[KP_GUIS] init webui ser listen port
+			// init webui ser listen port
 			do
 			{
 				Program.sm_webUiSerListenPort = ClientNetBase.GetAvaliablePort(ran, 20000, 40000);
 			} while (Program.sm_webUiSerListenPort == Program.sm_fixedSerListenPort);
-			//[KP_GUIE] init webui ser listen port
 
-			//[KP_FNDIS] write localnet_info
+			// write localnet_info
 			LocalNetInfo_st curLocalNetInfo = new LocalNetInfo_st();
 			curLocalNetInfo.m_fixexSerListenPort = Program.sm_fixedSerListenPort;
 			curLocalNetInfo.m_webUiSerListenPort = Program.sm_webUiSerListenPort;
@@ -74,16 +72,14 @@ namespace Dordelix_ns
 			{
 				ConsoleLog.LogWarning("save fixednet_info file failed");
 			}
-			//[KP_FNDIE] write localnet_info
 
 			sm_winTitleFt = CsUtility_ns.FixedTimerMng.GetInstance().createFixedTimer(
 				1.0f, UpdateWinTitle, false);
 
 			sm_isAllInitComplete = true;
-			//[KP_GUIE] start client webui connect
+			// start client webui connect
 			DordelixKeeperConnect dordelixWebuiCli = new DordelixKeeperConnect();
 			dordelixWebuiCli.startConnect("ws://127.0.0.1:" + curLocalNetInfo.m_webUiSerListenPort.ToString(), "CHANGE_ME_SECRET");
-			//[KP_GUIE] start client webui connect
 
 			while (sm_isContinueThread)
 			{

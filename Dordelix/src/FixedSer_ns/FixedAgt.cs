@@ -34,30 +34,30 @@ namespace Dordelix.FixedSer_ns {
 
         public override void update(float dt) {
             base.update(dt);
-            updateHeatbeatOutTime(dt);
+            updateHeartbeatOutTime(dt);
         }
 
         /// <summary>
         /// The agent closes after more than 30 s of accumulated update time without an accepted
         /// heartbeat. Only a heartbeat flagged 9527 resets the timer; other messages do not.
         /// </summary>
-        float m_accumHeatbeatTimeout = 0;
-        const float cm_heatbeatTimeoutSec = 30;
-        void updateHeatbeatOutTime(float dt) {
-            this.m_accumHeatbeatTimeout += dt;
-            if (m_accumHeatbeatTimeout > cm_heatbeatTimeoutSec) {
+        float m_accumHeartbeatTimeout = 0;
+        const float cm_heartbeatTimeoutSec = 30;
+        void updateHeartbeatOutTime(float dt) {
+            this.m_accumHeartbeatTimeout += dt;
+            if (m_accumHeartbeatTimeout > cm_heartbeatTimeoutSec) {
                 close();
                 ConsoleLog.LogWarning("this agt long time not reply so close it");
                 // Reset after closing, so the warning repeats at most once per 30 s while the
                 // agent stays in the dictionary.
-                m_accumHeatbeatTimeout = 0;
+                m_accumHeartbeatTimeout = 0;
             }
         }
 
         public void sendMsgObj_App<T>(T msgobj) where T : MsgBaseRes {
             MsgBase mb_res = null;
             try {
-                mb_res = (MsgBase)msgobj;
+                mb_res = msgobj;
             } catch {
                 close();
                 ConsoleLog.LogWarning("mb_res = msgobj -- 失败");
@@ -72,15 +72,15 @@ namespace Dordelix.FixedSer_ns {
             if (msgobj.JsonObjToStr(ref res_str, true)) {
                 // App replies go out as encoded bytes, matching FixedCli.deserializePass_bs. Web
                 // replies go out as plain text.
-                byte[] temp_bs0 = ShBase64.InternalEncode(System.Text.Encoding.UTF8.GetBytes(res_str));
-                base.sendMsgOrg(temp_bs0);
+                byte[] encoded_bs = ShBase64.InternalEncode(System.Text.Encoding.UTF8.GetBytes(res_str));
+                base.sendMsgOrg(encoded_bs);
             }
         }
 
         public void sendMsgObj_Web<T>(T msgobj) where T : MsgBaseRes {
             MsgBase mb_res = null;
             try {
-                mb_res = (MsgBase)msgobj;
+                mb_res = msgobj;
             } catch {
                 close();
                 ConsoleLog.LogWarning("mb_res = msgobj -- 失败");
@@ -100,11 +100,11 @@ namespace Dordelix.FixedSer_ns {
         /// The binary path handles only heartbeat and NewDordelixExecute; other types are ignored.
         /// </summary>
         protected override void msgProcess(byte[] bs) {
-            byte[] temp_bs1 = ShBase64.InternalDecode(bs);
+            byte[] decoded_bs = ShBase64.InternalDecode(bs);
 
-            string temp_str = System.Text.Encoding.UTF8.GetString(temp_bs1);
+            string json_str = System.Text.Encoding.UTF8.GetString(decoded_bs);
             MsgBaseReq mb_req = null;
-            if (!temp_str.JsonStrToObj(ref mb_req, true)) {
+            if (!json_str.JsonStrToObj(ref mb_req, true)) {
                 this.close();
                 ConsoleLog.LogWarning("agt recv msg is not <MsgBaseReq>, so close it");
                 return;
@@ -117,14 +117,14 @@ namespace Dordelix.FixedSer_ns {
                         // wrong flag marks the agent as app.
                         att_agtType = AgtType.e_fromApp;
                         HeartbeatReq req_obj = null;
-                        if (temp_str.JsonStrToObj(ref req_obj, true)) {
+                        if (json_str.JsonStrToObj(ref req_obj, true)) {
                             processMsg_Heartbeat_App(req_obj);
                         }
                         break;
                     }
                 case DordelixMsgType.e_NewDordelixExecute: {
                         NewDordelixExecuteReq req_obj = null;
-                        if (temp_str.JsonStrToObj(ref req_obj, true)) {
+                        if (json_str.JsonStrToObj(ref req_obj, true)) {
                             processMsg_NewDordelixExecute(req_obj);
                         }
                         break;
@@ -133,10 +133,8 @@ namespace Dordelix.FixedSer_ns {
         }
 
         protected override void msgProcess(string msg) {
-            string msg_str = msg as string;
-
             MsgBaseReq mb_req = null;
-            if (!msg_str.JsonStrToObj(ref mb_req, true)) {
+            if (!msg.JsonStrToObj(ref mb_req, true)) {
                 close();
                 ConsoleLog.LogWarning("agt recv msg is not <MsgBaseReq>, so close it");
                 return;
@@ -154,7 +152,7 @@ namespace Dordelix.FixedSer_ns {
                 case DordelixMsgType.e_Heartbeat: {
                         att_agtType = AgtType.e_fromWebUi;
                         HeartbeatReq req_obj = null;
-                        if (msg_str.JsonStrToObj(ref req_obj, true)) {
+                        if (msg.JsonStrToObj(ref req_obj, true)) {
                             processMsg_Heartbeat_Web(req_obj);
                         }
                         break;
@@ -166,7 +164,7 @@ namespace Dordelix.FixedSer_ns {
                     }
                 case DordelixMsgType.e_AppRestart: {
                         AppRestartReq req_obj = null;
-                        if (msg_str.JsonStrToObj(ref req_obj, true)) {
+                        if (msg.JsonStrToObj(ref req_obj, true)) {
                             processMsg_AppRestart(req_obj);
                         }
                         break;
@@ -189,7 +187,7 @@ namespace Dordelix.FixedSer_ns {
         
         void processMsg_Heartbeat_App(HeartbeatReq req) {
             if (req.m_fixedFlag == 9527) {
-                m_accumHeatbeatTimeout = 0;
+                m_accumHeartbeatTimeout = 0;
                 HeartbeatRes res = new HeartbeatRes();
                 res.m_fixedFlag = 2048;
                 // The client time is echoed back so the client can pass it to
@@ -203,7 +201,7 @@ namespace Dordelix.FixedSer_ns {
 
         void processMsg_Heartbeat_Web(HeartbeatReq req) {
             if (req.m_fixedFlag == 9527) {
-                m_accumHeatbeatTimeout = 0;
+                m_accumHeartbeatTimeout = 0;
                 HeartbeatRes res = new HeartbeatRes();
                 res.m_fixedFlag = 2048;
                 res.m_clientTime = req.m_clientTime;

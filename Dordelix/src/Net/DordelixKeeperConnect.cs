@@ -11,7 +11,7 @@ namespace Dordelix.Net {
     /// </summary>
     public class DordelixKeeperConnect : FixedCli {
         bool m_isFirstConnectSuccess;
-        int m_connectBreakTime;
+        int m_connectBreakCount;
 
         protected override void onConnect() {
             Console.WriteLine("DordelixKeeperConnect[cli] connect success ... ");
@@ -40,7 +40,7 @@ namespace Dordelix.Net {
                     this.heartbeatProcess_onlyGameTime((float)res_obj.m_clientTime);
                     // A heartbeat reply is the only thing that resets the break count. A
                     // connection that opens but never answers still adds up toward a restart.
-                    m_connectBreakTime = 0;
+                    m_connectBreakCount = 0;
                 }
             }
         }
@@ -49,17 +49,16 @@ namespace Dordelix.Net {
         }
 
         /// <summary>
-        /// Example: with m_connectBreakTime at 4, the fifth close sets it back to 0 and attempts
+        /// Example: with m_connectBreakCount at 4, the fifth close sets it back to 0 and attempts
         /// the relaunch.
         /// </summary>
         protected override void onClose() {
             if (m_isFirstConnectSuccess) {
-                m_connectBreakTime++;
-                if (m_connectBreakTime >= 5) {
-                    m_connectBreakTime = 0;
-                    var  isHideWindow = false;
+                m_connectBreakCount++;
+                if (m_connectBreakCount >= 5) {
+                    m_connectBreakCount = 0;
                     ConsoleLog.LogWarning("find DordelixKeeper program network not reply, so restart it for continue service");
-                    isHideWindow = !Program.sm_isDisplayDordelixKeeperConsoleWin;
+                    bool isHideWindow = !Program.sm_isDisplayDordelixKeeperConsoleWin;
                     string exeFilePath = Program.sm_dordelixPackageDir + "\\DordelixKeeper.exe";
                     // The domain is quoted so a value containing spaces still reaches the keeper
                     // as one argument.
@@ -71,8 +70,8 @@ namespace Dordelix.Net {
                         DordelixFormMessageBoxAttrib attrib = new DordelixFormMessageBoxAttrib();
                         attrib.m_titleStr = "Dordelix--提示:";
                         attrib.m_contentStr = "維護必要程式組件出現問題. \n\n點擊[確定]重啓(Dordelix), 點擊[取消]關閉";
-                        TaskAndFunc temp_timerTask = new TaskAndFunc(new TaskFunc(DordelixFormMessageBox.TaskFunc_MsgBox_RestartOrExit), attrib);
-                        Dordelix.sm_instance.appendMainTimeTask_AtProblem(temp_timerTask);
+                        TaskAndFunc timerTask = new TaskAndFunc(DordelixFormMessageBox.TaskFunc_MsgBox_RestartOrExit, attrib);
+                        Dordelix.sm_instance.appendMainTimeTask_AtProblem(timerTask);
                     } else {
                         // After a successful relaunch, counting stops until the new keeper's first
                         // connect sets the flag again.
@@ -102,16 +101,16 @@ namespace Dordelix.Net {
                 ConsoleLog.LogWarning("DordelixKeeperConnect.serializePass() -- faild");
                 return null;
             }
-            byte[] temp_bs1 = null;
+            byte[] encoded_bs = null;
             try {
                 //对json字符串进行base64强加密，防止被无聊的用户人工读出协议内容，以提高入侵本系统的难度
-                temp_bs1 = ShBase64.InternalEncode(Encoding.UTF8.GetBytes(str));
+                encoded_bs = ShBase64.InternalEncode(Encoding.UTF8.GetBytes(str));
             } catch {
                 ConsoleLog.LogWarning("DordelixKeeperConnect.serializePass() -- faild");
                 return null;
             }
 
-            return temp_bs1;
+            return encoded_bs;
         }
 
         /// <summary>
@@ -129,8 +128,8 @@ namespace Dordelix.Net {
             string str = null;
             try {
                 //对json字符串进行base64强解密，为了防止被无聊的用户人工读出协议内容，以提高入侵本系统的难度
-                byte[] temp_bs1 = ShBase64.InternalDecode(bs);
-                str = Encoding.UTF8.GetString(temp_bs1);
+                byte[] decoded_bs = ShBase64.InternalDecode(bs);
+                str = Encoding.UTF8.GetString(decoded_bs);
             } catch {
                 ConsoleLog.LogWarning("DordelixKeeperConnect.deserializePass() -- faild");
                 return null;

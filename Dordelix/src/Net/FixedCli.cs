@@ -74,15 +74,15 @@ namespace Dordelix.Net {
                 ConsoleLog.LogWarning("FixedCli.serializePass() -- faild");
                 return null;
             }
-            byte[] temp_bs1 = null;
+            byte[] encoded_bs = null;
             try {
                 //对json字符串进行base64强加密，防止被无聊的用户人工读出协议内容，以提高入侵本系统的难度
-                temp_bs1 = ShBase64.InternalEncode(Encoding.UTF8.GetBytes(str));
+                encoded_bs = ShBase64.InternalEncode(Encoding.UTF8.GetBytes(str));
             } catch {
                 ConsoleLog.LogWarning("FixedCli.serializePass() -- faild");
                 return null;
             }
-            return temp_bs1;
+            return encoded_bs;
         }
 
         /// <summary>
@@ -93,8 +93,8 @@ namespace Dordelix.Net {
             string str = null;
             try {
                 //对json字符串进行base64强解密，为了防止被无聊的用户人工读出协议内容，以提高入侵本系统的难度
-                byte[] temp_bs1 = ShBase64.InternalDecode(bs);
-                str = Encoding.UTF8.GetString(temp_bs1);
+                byte[] decoded_bs = ShBase64.InternalDecode(bs);
+                str = Encoding.UTF8.GetString(decoded_bs);
             } catch {
                 ConsoleLog.LogWarning("FixedCli.deserializePass() -- faild");
                 return null;
