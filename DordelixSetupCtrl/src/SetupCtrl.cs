@@ -26,7 +26,7 @@ namespace DordelixSetupCtrl
         bool        m_isEnableCodeBreakPoint = false;
         SetupActionType m_setupActionType = SetupActionType.e_none;     // 当前安装操作种类
 
-        string      sm_dordelixTempDir = "";
+        string      m_dordelixTempDir = "";
 
         string      m_installDir = "";
 
@@ -39,16 +39,16 @@ namespace DordelixSetupCtrl
             ShutdownExistProcess("Dordelix");
             ShutdownExistProcess("DordelixKeeper");
 
-            sm_dordelixTempDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
+            m_dordelixTempDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
                     "\\Dordelix";
             // The folder is created first so the log file below has an existing parent directory.
-            if (!FileIo.IsExistDir(sm_dordelixTempDir))
+            if (!FileIo.IsExistDir(m_dordelixTempDir))
             {
-                FileIo.CreateDir(sm_dordelixTempDir);
+                FileIo.CreateDir(m_dordelixTempDir);
             }
 
             m_stepIndex++;
-            ConsoleLog.SetLogFile(sm_dordelixTempDir+"\\DordelixInstallLog");
+            ConsoleLog.SetLogFile(m_dordelixTempDir+"\\DordelixInstallLog");
             ConsoleLog.Log("");
             ConsoleLog.Log("");
             ConsoleLog.Log("==== start dordelix install or uninstall ====");
@@ -170,8 +170,8 @@ namespace DordelixSetupCtrl
             //获取安装路径 参数s
             string path = Context.Parameters["SourcePath"];
             Console.WriteLine("The installation path is: " + path);
-            string path2 = Context.Parameters["assemblypath"];
-            m_installDir = path2.Replace("\\DordelixSetupCtrl.dll", "");
+            string assemblyPath = Context.Parameters["assemblypath"];
+            m_installDir = assemblyPath.Replace("\\DordelixSetupCtrl.dll", "");
 
             FwRuleMng.AllowAppUseFirewall(m_installDir + "\\Dordelix.exe");
 

@@ -121,7 +121,7 @@ namespace SetupLaunch_ns
                 // Gives the installer a moment to create its window so MainWindowHandle can be
                 // brought to the front.
                 System.Threading.Thread.Sleep(200);
-                SetupLaunch_ns.Program.SwitchToThisWindow(p.MainWindowHandle, true);
+                SwitchToThisWindow(p.MainWindowHandle, true);
             }
         }
     }
