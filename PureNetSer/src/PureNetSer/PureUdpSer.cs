@@ -241,7 +241,7 @@ namespace PureNetSer
             // A true flag means a datagram was read. A failed receive and a zero-length datagram
             // are handled the same way: nothing is admitted or forwarded, but the next receive is
             // still posted.
-            bool hasError = true;
+            bool isRecvOk = true;
             int len = 0;
             try
             {
@@ -249,14 +249,14 @@ namespace PureNetSer
             }
             catch
             {
-                hasError = false;
+                isRecvOk = false;
                 len = 0;
             }
             if (len == 0)//发送的消息字节数为0,这种情况现在是无法发生的,所以也作为一个错误处理
             {
-                hasError = false;
+                isRecvOk = false;
             }
-            if (hasError)//无错误,说明收到消息了
+            if (isRecvOk)//无错误,说明收到消息了
             {
                 // The data is copied out at the received length, so handlers get an array sized to
                 // the datagram instead of the full 64 KB buffer.

@@ -187,11 +187,7 @@ namespace PureNetSer
                 return null;
             }
 
-            var msgTypeObj = new MsgTypeObject();
-            msgTypeObj.m_kObj = msg;
-            msgTypeObj.m_shTypeID = typeID;
-
-            byte[] msg_bs = serializePass(msgTypeObj.m_kObj, msgTypeObj.m_shTypeID);
+            byte[] msg_bs = serializePass(msg, typeID);
             if (msg_bs == null)
             {
                 ConsoleLog.LogWarning("msg_bs == null, serialize pass failed");
@@ -206,7 +202,7 @@ namespace PureNetSer
 
             int bodyLen = msg_bs.Length;
             byte[] lenBs = Int32ToByteStream(bodyLen);
-            byte[] typeBs = Int32ToByteStream(msgTypeObj.m_shTypeID);
+            byte[] typeBs = Int32ToByteStream(typeID);
             byte[] buf = new byte[bodyLen + 8];
             Array.Copy(lenBs, 0, buf, 0, 4);
             Array.Copy(typeBs, 0, buf, 4, 4);

@@ -226,8 +226,7 @@ namespace FenteTec.SerBase
             var socket = findSocket(ip_port);
             if(socket != null && socket.IsAvailable)
             {
-                string msgout = System.Text.Encoding.UTF8.GetString(bs);
-                socket.Send(msgout);
+                socket.Send(msg);
             }
             else
             {
